@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace DraveRa.App.Ansichten;
+
+public partial class HauptFenster : Window
+{
+}

@@ -1,0 +1,4 @@
+namespace DraveRa.Kern.Pro;
+
+/// <summary>Der signierte Inhalt eines Pro-Schlüssels.</summary>
+public sealed record ProDaten(string Id, string Kunde, string Email, Stufe Stufe, DateOnly Ausgestellt, DateOnly GueltigBis);
