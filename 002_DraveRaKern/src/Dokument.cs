@@ -13,3 +13,14 @@ public sealed record Eigenschaften(
 
 /// <summary>Eine Datei, die zusätzlich zum Dokument angehängt ist.</summary>
 public sealed record Anhang(string Name, byte[] Daten);
+
+/// <summary>Was <see cref="Dokument.Bereinigen"/> entfernt; beliebig kombinierbar.</summary>
+[Flags]
+public enum Bereinigung
+{
+    Metadaten = 1,
+    Skripte = 2,
+    Anhaenge = 4,
+    Kommentare = 8,
+    Lesezeichen = 16,
+}

@@ -71,7 +71,7 @@ public static class Formular
                 Seite: seite,
                 Ansicht: lage.NachAnsicht(fp),
                 Wert: Wert(e.Feld, art),
-                Moeglichkeiten: optionen,
+                Optionen: optionen,
                 Mehrzeilig: (flags & MehrzeiligBit) != 0,
                 NurLesen: (flags & NurLesenBit) != 0,
                 Breite: (int)PdfHilfe.Zahl(Erbe(e.Feld, "/MaxLen"))));
@@ -532,4 +532,17 @@ public static class Formular
         }
         return (groesse, farbe);
     }
+}
+
+/// <summary>Die Arten von Formularfeldern.</summary>
+public enum FeldArt { Text, Ankreuzen, Optionen, Auswahl, Liste, Knopf, Unterschrift }
+
+/// <summary>Ein Formularfeld, wie es gelesen wurde; Ansicht in Ansichtskoordinaten.</summary>
+public sealed record FormFeld(
+    string Name, string Beschriftung, FeldArt Art, int Seite, Rechteck Ansicht, string Wert,
+    IReadOnlyList<string> Optionen, bool Mehrzeilig, bool NurLesen, int Breite)
+{
+    /// <summary>Lässt sich das Feld ausfüllen?</summary>
+    public bool Ausfuellbar => !NurLesen && Art is FeldArt.Text or FeldArt.Ankreuzen
+        or FeldArt.Optionen or FeldArt.Auswahl or FeldArt.Liste;
 }

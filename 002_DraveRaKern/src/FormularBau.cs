@@ -13,7 +13,7 @@ public static class FormularBau
     /// <summary>Stellt ein neues Eingabefeld auf eine Seite. Gibt die geaenderte PDF zurueck.</summary>
     public static byte[] FeldAnlegen(byte[] pdf, int seite, Rechteck feld, FeldArt art, string name, bool mehrzeilig = false)
     {
-        if (art is not (FeldArt.Text or FeldArt.Kaestchen))
+        if (art is not (FeldArt.Text or FeldArt.Ankreuzen))
             throw new PdfFehler("Anlegen geht für Textfelder und Kästchen.");
         // The minimum size of 6 points is checked in displayed-page units, before the field is
         // mapped to real page bounds.
@@ -133,7 +133,7 @@ public static class FormularBau
     /// <summary>Form-Strom einer Erscheinung, so breit wie der Rahmen.</summary>
     static PdfDictionary Form(PdfDocument doc, double b, double h, string inhalt)
     {
-        var strom = PdfHilfe.NeuerStrom(doc, Encoding.ASCII.GetBytes(inhalt), packen: false);
+        var strom = PdfHilfe.NeuerStrom(doc, Encoding.ASCII.GetBytes(inhalt), komprimieren: false);
         strom.Elements["/Type"] = new PdfName("/XObject");
         strom.Elements["/Subtype"] = new PdfName("/Form");
         strom.Elements["/BBox"] = new PdfArray(doc, new PdfItem[] { new PdfReal(0), new PdfReal(0), new PdfReal(b), new PdfReal(h) });

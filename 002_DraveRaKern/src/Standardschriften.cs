@@ -151,3 +151,11 @@ public static class Standardschriften
         return (Standardschrift)(basis + (fett ? 1 : 0) + (kursiv ? 2 : 0));
     }
 }
+
+/// <summary>Die zwölf Standardschriften: je Familie normal, fett, kursiv, fett kursiv.</summary>
+public enum Standardschrift
+{
+    Helvetica, HelveticaFett, HelveticaKursiv, HelveticaFettKursiv,
+    Times, TimesFett, TimesKursiv, TimesFettKursiv,
+    Courier, CourierFett, CourierKursiv, CourierFettKursiv,
+}

@@ -182,3 +182,6 @@ public static class Stempel
         sb.Append($"{PdfZahl.T(x)} {PdfZahl.T(y + r - r * 0.5523)} {PdfZahl.T(x + r - r * 0.5523)} {PdfZahl.T(y)} {PdfZahl.T(x + r)} {PdfZahl.T(y)} c h ");
     }
 }
+
+/// <summary>Wo auf der Seite beschriftet wird.</summary>
+public enum Ort { ObenLinks, ObenMitte, ObenRechts, UntenLinks, UntenMitte, UntenRechts }

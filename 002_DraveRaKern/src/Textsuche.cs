@@ -8,10 +8,10 @@ public static class Textsuche
 	/// <summary>Alle Treffer über alle Seiten hinweg. Groß- und Kleinschreibung ohne Bedeutung. Ein über
 	/// mehrere Zeilen gehender Treffer wird Zeile für Zeile zusammengefasst und liefert je Zeile einen
 	/// Kasten.</summary>
-	public static IReadOnlyList<(int Seite, Rechteck K)> Finden(byte[] pdf, string suche) {
+	public static IReadOnlyList<(int Seite, Rechteck Feld)> Finden(byte[] pdf, string suche) {
 		// One entry per line of a hit, so a match wrapped over two lines gives two boxes on the
 		// same page.
-		var treffer = new List<(int Seite, Rechteck K)>();
+		var treffer = new List<(int Seite, Rechteck Feld)>();
 		suche = suche.Trim();
 		if (suche.Length == 0) return treffer;
 		using var dok = PdfiumDokument.Oeffnen(pdf);

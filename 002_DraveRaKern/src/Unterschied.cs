@@ -81,3 +81,6 @@ public static class Vergleich
 		return ergebnis;
 	}
 }
+
+/// <summary>Neu: nur im offenen PDF; Weg: nur im anderen.</summary>
+public enum Aenderung { Weg, Neu }

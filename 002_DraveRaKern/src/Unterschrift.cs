@@ -40,7 +40,7 @@ public static class Unterschrift
 		SKPoint U((double X, double Y) p) => new((float)((p.X - x1) * faktor + rand), (float)((p.Y - y1) * faktor + rand));
 		foreach (var str in pfade) {
 			if (str.Count == 0) continue;
-			using var pfad = new SKPathBuilder();
+			using var pfad = new SKPath();
 			pfad.MoveTo(U(str[0]));
 			// A 0.1 px segment lets the round cap draw a single tap as a dot.
 			if (str.Count == 1) pfad.LineTo(U(str[0]) + new SKPoint(0.1f, 0));
@@ -51,8 +51,7 @@ public static class Unterschrift
 				pfad.QuadTo(a, new SKPoint((a.X + m.X) / 2, (a.Y + m.Y) / 2));
 			}
 			if (str.Count > 1) pfad.LineTo(U(str[^1]));
-			using var detail = pfad.Detach();
-			canvas.DrawPath(detail, pinsel);
+			canvas.DrawPath(pfad, pinsel);
 		}
 		return bitmap;
 	}

@@ -63,20 +63,14 @@ public static class Verkleinern
                 ? gelesen.Bild.Resize(new SKImageInfo(breite2, hoehe2, gelesen.Bild.ColorType, gelesen.Bild.AlphaType), new SKSamplingOptions(SKCubicResampler.Mitchell))
                 : gelesen.Bild.Copy();
             if (klein is null) continue;
-            using var image = SKImage.FromBitmap(klein);
-            using var jpeg = image.Encode(SKEncodedImageFormat.Jpeg, qualitaet);
-            if (jpeg is null) continue;
-            var werte = jpeg.ToArray();
+            var werte = Bildstrom.AlsJpeg(klein, qualitaet);
+            if (werte is null) continue;
             // The JPEG must be at most 85 % of the old stream, or the image stays as it was.
             if (werte.Length > ursprung * 0.85) continue;
             pd.Stream.Value = werte;
-            pd.Elements["/Width"] = new PdfInteger(klein.Width);
-            pd.Elements["/Height"] = new PdfInteger(klein.Height);
             // The dictionary must now describe the JPEG: 8 bits per component, gray or RGB, DCT.
             // The old /DecodeParms and /Decode belonged to the old samples.
-            pd.Elements["/BitsPerComponent"] = new PdfInteger(8);
-            pd.Elements["/ColorSpace"] = new PdfName(klein.ColorType == SKColorType.Gray8 ? "/DeviceGray" : "/DeviceRGB");
-            pd.Elements["/Filter"] = new PdfName("/DCTDecode");
+            Bildstrom.Beschreiben(pd, klein.Width, klein.Height, klein.ColorType == SKColorType.Gray8, "/DCTDecode");
             pd.Elements.Remove("/DecodeParms");
             pd.Elements.Remove("/Decode");
             bilder++;
@@ -135,3 +129,6 @@ public static class Verkleinern
         return werte;
     }
 }
+
+/// <summary>Wie stark verkleinert wird.</summary>
+public enum Stufe { Normal, Stark }

@@ -194,3 +194,6 @@ public static class Zeichnen
         return doc.Pages[seite];
     }
 }
+
+/// <summary>Die Stifte für Markierungen und Formen.</summary>
+public enum Stift { Leuchtstift, Unterstreichen, Durchstreichen, Linie, Ellipse, Kasten, Pfeil }

@@ -115,16 +115,8 @@ public sealed class BildDatei : IDisposable {
   public PdfDictionary Schreiben(PdfDocument doc) {
     if (HatAlpha) return Bildstrom.SchreibeMitAlpha(doc,Bild);
     if (Jpeg!=null) {
-      var bild=new PdfDictionary(doc);
-      bild.CreateStream(Jpeg);
-      bild.Elements["/Type"]=new PdfName("/XObject");
-      bild.Elements["/Subtype"]=new PdfName("/Image");
-      bild.Elements["/Width"]=new PdfInteger(Bild.Width);
-      bild.Elements["/Height"]=new PdfInteger(Bild.Height);
-      bild.Elements["/BitsPerComponent"]=new PdfInteger(8);
-      bild.Elements["/ColorSpace"]=new PdfName(Grau?"/DeviceGray":"/DeviceRGB");
-      bild.Elements["/Filter"]=new PdfName("/DCTDecode");
-      doc.Internals.AddObject(bild);
+      var bild=PdfHilfe.NeuerStrom(doc,Jpeg,false);
+      Bildstrom.Beschreiben(bild,Bild.Width,Bild.Height,Grau,"/DCTDecode");
       return bild;
     }
     return Bildstrom.Schreibe(doc,Bild,

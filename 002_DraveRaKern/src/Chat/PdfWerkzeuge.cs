@@ -518,7 +518,7 @@ public static class PdfWerkzeuge
                     "unten_rechts" => Ort.UntenRechts, _ => Ort.UntenMitte,
                 };
                 return Erledigt("Seitenzahlen gesetzt", Stempel.Beschriften(pdf, null, ort,
-                    Text("muster"), startWert: 1,
+                    Text("muster"), start: 1,
                     groesse: Math.Clamp(Zh("groesse", 10), 5, 40), datei: stand.Dateiname));
             }
             case "wasserzeichen":

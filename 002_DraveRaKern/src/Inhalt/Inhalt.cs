@@ -4,6 +4,7 @@ namespace DraveRa.Kern.Inhalt;
 //  PDF-Datenobjekte
 // ─────────────────────────────────────────────
 
+/// Ein PDF-Objektwert (§7.3).
 public abstract record Wert;
 
 /// <summary>

@@ -149,3 +149,16 @@ public static class Texterkennung
         return PdfHilfe.Speichern(doc);
     }
 }
+
+/// <summary>Ein Motor für die Texterkennung.</summary>
+public interface IOcrMotor
+{
+    /// <summary>Der angezeigte Name.</summary>
+    string Name { get; }
+
+    /// <summary>Null, wenn der Motor bereit ist; sonst der Grund, warum nicht.</summary>
+    string? Bereitschaft();
+
+    /// <summary>Erkennt die Zeilen auf dem Bild einer Seite.</summary>
+    Task<IReadOnlyList<OcrZeile>> ErkenneAsync(byte[] jpegOderPng, CancellationToken ct = default);
+}

@@ -146,3 +146,10 @@ internal static partial class PdfiumNativ
     [LibraryImport(Bibliothek)]
     public static partial int FPDFText_GetMatrix(IntPtr text, int index, out FsMatrix matrix);
 }
+
+/// <summary>PDFiums FS_MATRIX: die sechs Zahlen a b c d e f einer Abbildung.</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct FsMatrix
+{
+    public float A, B, C, D, E, F;
+}

@@ -114,7 +114,7 @@ internal sealed class Schriftinfo
         if (name.Contains("Courier", StringComparison.OrdinalIgnoreCase))
             return new Schriftinfo { _breite = _ => 0.6, Oben = oben, Unten = unten };
 
-        return new Schriftinfo { _breite = c => Helvetica.Breite((byte)c) / 1000, Oben = oben, Unten = unten };
+        return new Schriftinfo { _breite = c => Helvetica.Breite((byte)c) / 1000.0, Oben = oben, Unten = unten };
     }
 
     private static Schriftinfo Zusammengesetzt(PdfDictionary f)

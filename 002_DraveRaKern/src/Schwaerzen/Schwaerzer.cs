@@ -83,7 +83,7 @@ public static class Schwaerzer
         IReadOnlyList<Rechteck> balken, HashSet<PdfObject> entfernteWidgets)
     {
         var (breitePt, hoehePt) = vorher.Groesse(index);
-        using var bitmap = vorher.Rendern(index, 200, randkorrektur: true);
+        using var bitmap = vorher.Rendern(index, 200, mitAnmerkungen: true);
         // Width and height are scaled separately because the bitmap size is whole pixels. At 200
         // dpi, a 612 pt wide page is 1700 px, which gives about 2.78 px per point.
         var skalierung = bitmap.Width / breitePt;
@@ -213,7 +213,7 @@ public static class Schwaerzer
         using var b = nachher.Rendern(index, 72);
         // A different rendered size counts as a change outside the bars.
         if (a.Width != b.Width || a.Height != b.Height) return false;
-        var groesse = vorher.Groesse(index).breitePt;
+        var groesse = vorher.Groesse(index).B;
         var zoom = a.Width / groesse;
         // A 4-unit margin around each bar is excluded, so edge effects next to a bar do not count
         // as changes.

@@ -1,6 +1,7 @@
 using DraveRa.Kern.Bilder;
 using DraveRa.Kern.Inhalt;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using SkiaSharp;
 
 namespace DraveRa.Kern.Schwaerzen;
