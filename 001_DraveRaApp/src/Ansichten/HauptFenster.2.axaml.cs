@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -9,7 +10,14 @@ namespace DraveRa.App.Ansichten;
 
 public partial class HauptFenster : Window
 {
-    private partial class XamlClosure_1
+    /// <summary>Die Vorlagen der Listen im Fenster, aus den Bauteilen unten.</summary>
+    public static readonly IDataTemplate ChatVorlage = new FuncDataTemplate<object>((_, _) => (Control)ZeilenVorlagen.Build_12(null!));
+    public static readonly ITemplate<Panel?> KnopfReihe = new FuncTemplate<Panel?>(() => (Panel)ZeilenVorlagen.Build_13(null!));
+    public static readonly IDataTemplate AntwortVorlage = new FuncDataTemplate<object>((_, _) => (Control)ZeilenVorlagen.Build_14(null!));
+    public static readonly IDataTemplate LesezeichenVorlage = new FuncDataTemplate<object>((_, _) => (Control)ZeilenVorlagen.Build_15(null!));
+    public static readonly IDataTemplate FeldVorlage = new FuncDataTemplate<object>((_, _) => BaueFeldVorlage());
+
+    private static class ZeilenVorlagen
     {
         /// <summary>Vorlage fuer eine Chat-Nachricht (Nutzer, Assistent oder Hinweis).</summary>
         public static object Build_12(IServiceProvider dienste)
@@ -28,7 +36,7 @@ public partial class HauptFenster : Window
                 Margin = new Thickness(28, 0, 0, 0)
             };
             panel.Children.Add(nutzerBlase);
-            nutzerBlase.Bind(Visual.IsVisibleProperty, new Binding("IstNutzer"));
+            nutzerBlase.Bind(Visual.IsVisibleProperty, new Binding("VonMir"));
             RessourceBinden(nutzerBlase, Border.BackgroundProperty, "Tinte");
             var nutzerText = new SelectableTextBlock
             {
@@ -46,10 +54,10 @@ public partial class HauptFenster : Window
                 Margin = new Thickness(0, 0, 16, 0)
             };
             panel.Children.Add(assistentKarte);
-            assistentKarte.Bind(Visual.IsVisibleProperty, new Binding("IstAssistent"));
+            assistentKarte.Bind(Visual.IsVisibleProperty, new Binding("VonClaude"));
             assistentKarte.Classes.Add("karte");
             // Warnung is added and removed with IstFehler, on top of the fixed karte class.
-            assistentKarte.BindClass("warnung", new Binding("IstFehler"), null!);
+            assistentKarte.BindClass("warnung", new Binding("Fehler"), null!);
             var assistentText = new SelectableTextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
@@ -60,7 +68,7 @@ public partial class HauptFenster : Window
 
             var hinweis = new TextBlock();
             panel.Children.Add(hinweis);
-            hinweis.Bind(Visual.IsVisibleProperty, new Binding("IstHinweis"));
+            hinweis.Bind(Visual.IsVisibleProperty, new Binding("Taetigkeit"));
             hinweis.Bind(TextBlock.TextProperty, new Binding("Text"));
             hinweis.Classes.Add("klein");
             hinweis.Classes.Add("grau");
@@ -83,9 +91,9 @@ public partial class HauptFenster : Window
         public static object Build_14(IServiceProvider dienste)
         {
             var knopf = new Button();
-            knopf.Bind(ContentControl.ContentProperty, new Binding("Beschriftung"));
+            knopf.Bind(ContentControl.ContentProperty, new Binding("Text"));
             knopf.Bind(Button.CommandProperty, new Binding("Befehl"));
-            knopf.BindClass("haupt", new Binding("IstHaupt"), null!);
+            knopf.BindClass("haupt", new Binding("Haupt"), null!);
             return knopf;
         }
 
@@ -99,7 +107,7 @@ public partial class HauptFenster : Window
             zeile.Children.Add(entfernen);
             DockPanel.SetDock(entfernen, Dock.Right);
             entfernen.Classes.Add("symbol");
-            entfernen.Bind(Button.CommandProperty, new Binding("EntfernenBefehl"));
+            entfernen.Bind(Button.CommandProperty, new Binding("Loeschen"));
             // The button shows only an icon, so the tooltip is its only label.
             ToolTip.SetTip(entfernen, "Entfernen");
             var korb = new PathIcon
@@ -114,15 +122,15 @@ public partial class HauptFenster : Window
             zeile.Children.Add(aktion);
             DockPanel.SetDock(aktion, Dock.Right);
             aktion.Classes.Add("text");
-            aktion.Bind(ContentControl.ContentProperty, new Binding("AktionText"));
-            aktion.Bind(Button.CommandProperty, new Binding("AktionBefehl"));
+            aktion.Bind(ContentControl.ContentProperty, new Binding("SeiteText"));
+            aktion.Bind(Button.CommandProperty, new Binding("Gehen"));
 
             var eingabe = new TextBox { Margin = new Thickness(0, 0, 0, 6) };
             // The text box is added last, so the DockPanel gives it the remaining width. The first
             // button docked right sits at the far edge and the second sits to its left, so
             // changing the add order rearranges the row.
             zeile.Children.Add(eingabe);
-            eingabe.Bind(TextBox.TextProperty, new Binding("Text"));
+            eingabe.Bind(TextBox.TextProperty, new Binding("Titel"));
 
             return zeile;
         }

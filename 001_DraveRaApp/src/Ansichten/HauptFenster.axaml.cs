@@ -4,4 +4,5 @@ namespace DraveRa.App.Ansichten;
 
 public partial class HauptFenster : Window
 {
+    private void UeberKlick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => UeberZeigen();
 }

@@ -326,21 +326,20 @@ public partial class HauptFenster : Window
     {
         ZiehenEnde();
         if (_vm is null || e.DataTransfer.TryGetFiles() is not { } ds) return;
-        // Only paths accepted by SeitenPdf.InDokument or FormularPdf.IstFormularPdf are kept; if
-        // none remain, the drop does nothing.
+        // Only existing PDFs and images are kept; if none remain, the drop does nothing.
         var pfade = ds.Select(d => d.Path.LocalPath)
-                      .Where(p => SeitenPdf.InDokument(p) || FormularPdf.IstFormularPdf(p))
+                      .Where(p => File.Exists(p) && (p.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || HauptVm.IstBilddatei(p)))
                       .ToArray();
         if (pfade.Length == 0) return;
         if (!_vm.HatDokument)
         {
-            await _vm.PfadGeoeffnetAsync(pfade);
+            await _vm.DateienOeffnenAsync(pfade, true);
             return;
         }
         var ueber = MiniaturRollen.Bounds.WithX(0).WithY(0).Contains(
             e.GetPosition(MiniaturRollen));
         // A drop outside the thumbnail strip appends after the last page.
-        await _vm.SeitenEinfuegenAsync(pfade,
+        await _vm.DateienOeffnenAsync(pfade, false,
             ueber ? MiniaturZiel(e.GetPosition(Miniaturen)) : _vm.Seiten.Count);
         e.Handled = true;
     }

@@ -4,6 +4,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
@@ -485,13 +486,13 @@ public sealed class SeitenAnsicht : Canvas
                 else _vm.BalkenHinzufuegen(seite, Rechteck.AusPunkten(a.X, a.Y, b.X, b.Y));
                 break;
             case Werkzeug.Leuchtstift:
-                if (!klick) _vm.MarkierenAsync(seite, Stift.Leuchten, (a.X, a.Y), (b.X, b.Y));
+                if (!klick) _vm.MarkierenAsync(seite, Stift.Leuchtstift, (a.X, a.Y), (b.X, b.Y));
                 break;
             case Werkzeug.Unterstreichen:
                 if (!klick) _vm.MarkierenAsync(seite, Stift.Unterstreichen, (a.X, a.Y), (b.X, b.Y));
                 break;
             case Werkzeug.Kasten:
-                if (!klick) _vm.MarkierenAsync(seite, Stift.Rahmen, (a.X, a.Y), (b.X, b.Y));
+                if (!klick) _vm.MarkierenAsync(seite, Stift.Kasten, (a.X, a.Y), (b.X, b.Y));
                 break;
             case Werkzeug.Pfeil:
                 if (!klick) _vm.MarkierenAsync(seite, Stift.Pfeil, (a.X, a.Y), (b.X, b.Y));
@@ -558,7 +559,7 @@ public sealed class SeitenAnsicht : Canvas
             Foreground = new SolidColorBrush(Avalonia.Media.Color.FromRgb(
                 (byte)(erste.Farbe.R * 255), (byte)(erste.Farbe.G * 255), (byte)(erste.Farbe.B * 255))),
             FontFamily = new Avalonia.Media.FontFamily(
-                Standardschriften.Aehnlich(erste.Schrift, erste.Fett, erste.Kursiv) >= Standardschrift.TimesRoman
+                Standardschriften.Aehnlich(erste.Schrift, erste.Fett, erste.Kursiv) >= Standardschrift.Times
                     ? "Times New Roman, Times, serif" : "Helvetica, Arial, fonts:Inter#Inter"),
             FontWeight = erste.Fett ? FontWeight.Bold : FontWeight.Normal,
         };

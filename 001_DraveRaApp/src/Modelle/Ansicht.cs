@@ -120,7 +120,7 @@ public sealed class FeldVm : Beobachtbar
     public bool IstMehrzeilig => Feld.Art == Kern.FeldArt.Text && Feld.Mehrzeilig;
     public bool IstEinzeilig => Feld.Art == Kern.FeldArt.Text && !Feld.Mehrzeilig;
     public bool IstAnkreuzen => Feld.Art == Kern.FeldArt.Ankreuzen;
-    public bool IstAuswahl => Feld.Art is Kern.FeldArt.Ausklappen or Kern.FeldArt.Options1 or Kern.FeldArt.Options2;
+    public bool IstAuswahl => Feld.Art is Kern.FeldArt.Auswahl or Kern.FeldArt.Liste or Kern.FeldArt.Optionen;
     public bool NurLesen => !Feld.Ausfuellbar;
     public IReadOnlyList<string> Optionen => Feld.Optionen;
 

@@ -190,7 +190,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
             var b = Math.Max(12, Math.Min(feld.Breite, feld.Hoehe));
             feld = new Rechteck(feld.X, feld.Y, b, b);
         }
-        var art = _feldKaestchen ? FeldArt.Kaestchen : FeldArt.Text;
+        var art = _feldKaestchen ? FeldArt.Ankreuzen : FeldArt.Text;
         // Text fields taller than 36 points become multi-line.
         var mehrzeilig = !_feldKaestchen && feld.Hoehe > 36;
         // The default name counts the loaded fields, which exclude buttons and signature fields.
@@ -606,7 +606,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
             {
                 // Runs until the token is cancelled. Cancellation is the normal end and shows no
                 // message.
-                try { await new DraveRa.Kern.Chat.Bruecke(_daten.Pfad, BrueckeWerkzeug, chat: true).LaufenAsync(abbruch.Token); }
+                try { await DraveRa.Kern.Chat.Bruecke.Bedienen(BrueckeWerkzeug, abbruch.Token); }
                 catch (Exception e) when (e is not OperationCanceledException)
                 {
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
@@ -952,9 +952,9 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
     private async Task BeschriftenAsync()
     {
         // These strings must match those in Orte. Anything else becomes bottom centre.
-        DraveRa.Kern.Ort ort = _ort switch { "Unten rechts" => DraveRa.Kern.Ort.UnterRechts, "Unten links" => DraveRa.Kern.Ort.UnterLinks,
-            "Oben Mitte" => DraveRa.Kern.Ort.OberMitte, "Oben rechts" => DraveRa.Kern.Ort.OberRechts, "Oben links" => DraveRa.Kern.Ort.OberLinks,
-            _ => DraveRa.Kern.Ort.UnterMitte };
+        DraveRa.Kern.Ort ort = _ort switch { "Unten rechts" => DraveRa.Kern.Ort.UntenRechts, "Unten links" => DraveRa.Kern.Ort.UntenLinks,
+            "Oben Mitte" => DraveRa.Kern.Ort.ObenMitte, "Oben rechts" => DraveRa.Kern.Ort.ObenRechts, "Oben links" => DraveRa.Kern.Ort.ObenLinks,
+            _ => DraveRa.Kern.Ort.UntenMitte };
         // With NurGewaehlte this is the selection, or the current page if nothing is selected.
         // Otherwise null is passed on.
         IReadOnlyList<int>? seiten = _nurGewaehlte ? Auswahl() : null;
@@ -1356,7 +1356,68 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
         if (pfade.Count > 0) await DateienOeffnenAsync(pfade, true);
     }
 
-    private static bool IstBilddatei(string p)
+    /// <summary>
+    /// Öffnet PDFs und Bilder: mehrere Dateien werden ein Dokument, Bilder werden Seiten, ein
+    /// geschütztes PDF fragt nach seinem Passwort.
+    /// </summary>
+    /// <param name="zuletzt">true: die Dateien werden das offene Dokument; false: sie kommen vor
+    /// der Seite <paramref name="bei"/> (ohne Angabe ans Ende) in das offene Dokument.</param>
+    public async Task DateienOeffnenAsync(IReadOnlyList<string> pfade, bool zuletzt, int? bei = null)
+    {
+        if (pfade.Count == 0 || _beschaeftigt || !zuletzt && _dok is null) return;
+        if (zuletzt && !await VerwerfenErlaubtAsync()) return;
+        var teile = new List<byte[]>();
+        string? passwort = null;
+        foreach (var pfad in pfade)
+        {
+            byte[] daten;
+            try { daten = await Task.Run(() => IstBilddatei(pfad) ? Zuschneiden.BilderZuPdf([Lesen(pfad)]) : Lesen(pfad)); }
+            catch (DraveRa.Kern.PdfFehler e) { Warne(e.Message); return; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            { Warne("Die Datei lässt sich nicht lesen: " + e.Message); return; }
+            if (Schutz.BrauchtPasswort(daten))
+            {
+                // Asked again after a wrong password, until it fits or the question is cancelled.
+                for (_entsperrt = null; _entsperrt is null;)
+                {
+                    passwort = await PasswortFragenAsync(Path.GetFileName(pfad));
+                    if (passwort is null) return;
+                    try { _entsperrt = await Task.Run(() => Schutz.Entsperren(daten, passwort)); }
+                    catch (DraveRa.Kern.PdfFehler e) { Warne(e.Message); }
+                }
+                daten = _entsperrt;
+                _entsperrt = null;
+            }
+            teile.Add(daten);
+        }
+
+        Beschaeftigt = true;
+        BeschaeftigtText = "Öffnen …";
+        try
+        {
+            var pdf = teile.Count == 1 ? teile[0] : await Task.Run(() => DraveRa.Kern.Seiten.Zusammenfuegen(teile));
+            if (!zuletzt)
+            {
+                var pos = bei ?? _dok!.Seitenzahl;
+                Beschaeftigt = false;
+                await Bearbeiten("Einfügen …", d => DraveRa.Kern.Seiten.Einfuegen(d, pdf, pos),
+                    $"{pfade.Count} Datei{(pfade.Count == 1 ? "" : "en")} eingefügt.", pos);
+                return;
+            }
+            // A single PDF keeps its name and stays unchanged; images and joined files are new.
+            var neu = pfade.Count > 1 || IstBilddatei(pfade[0]);
+            var name = Path.GetFileNameWithoutExtension(pfade[0]) + ".pdf";
+            var dok = await Task.Run(() => new Arbeitsdokument(pdf, name, Path.GetDirectoryName(Path.GetFullPath(pfade[0])), neu));
+            // Only a single protected file keeps its password, so saving protects it again.
+            if (pfade.Count == 1) dok.Passwort = passwort;
+            DokumentSetzen(dok);
+            if (pfade.Count > 1) Melde($"{pfade.Count} Dateien zu einem PDF zusammengefügt. Speichere es mit «Speichern».");
+        }
+        catch (DraveRa.Kern.PdfFehler e) { Warne(e.Message); }
+        finally { Beschaeftigt = false; }
+    }
+
+    public static bool IstBilddatei(string p)
         => Path.GetExtension(p).ToLowerInvariant() is ".jpg" or ".png" or ".gif" or ".bmp" or ".jpeg" or ".webp" or ".heic";
 
     /// Liest eine Datei, aber keine übergrosse.
@@ -2066,7 +2127,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
             try
             {
                 // Buttons and signature fields are not offered for filling.
-                foreach (var feld in DraveRa.Kern.Formular.Lesen(_dok.Daten).Where(f => f.Art is not (FeldArt.Schaltflaeche or FeldArt.Unterschrift)))
+                foreach (var feld in DraveRa.Kern.Formular.Lesen(_dok.Daten).Where(f => f.Art is not (FeldArt.Knopf or FeldArt.Unterschrift)))
                 {
                     var vm = new FeldVm(feld);
                     vm.PropertyChanged += FeldGeaendert;

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace DraveRa.App.Ansichten;
-
-public partial class HauptFenster : Window
-{
-}
