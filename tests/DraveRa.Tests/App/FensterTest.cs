@@ -1,0 +1,48 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using DraveRa.App;
+using DraveRa.App.Ansichten;
+using DraveRa.App.Modelle;
+
+namespace DraveRa.Tests.App;
+
+public class FensterTest
+{
+    [AvaloniaFact]
+    public async Task Das_Fenster_zeigt_ein_PDF_und_folgt_Tasten_und_Miniaturen()
+    {
+        using var u = new Umgebung();
+        var fenster = new HauptFenster();
+        var vm = new HauptVm(new DateiDienst(fenster), new Datenordner(Path.Combine(u.Ordner, "fenster")));
+        fenster.DataContext = vm;
+        fenster.Show();
+        await vm.DateienOeffnenAsync([u.Datei("probe.pdf", Kern.Probe.Pdf("A", "B", "C"))], zuletzt: true);
+        await Umgebung.Warten(() => vm.Seiten.All(s => s.Bild is not null));
+
+        Assert.Equal("probe.pdf", fenster.Title);
+        var miniaturen = fenster.FindControl<ItemsControl>("Miniaturen")!;
+        Assert.Equal(3, miniaturen.ItemCount);
+
+        fenster.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        Assert.Equal(1, vm.AktuelleSeite);
+
+        var dritte = miniaturen.ContainerFromIndex(2)!;
+        var mitte = dritte.TranslatePoint(new Point(dritte.Bounds.Width / 2, 40), fenster)!.Value;
+        fenster.MouseDown(mitte, MouseButton.Left, RawInputModifiers.Control);
+        fenster.MouseUp(mitte, MouseButton.Left, RawInputModifiers.Control);
+        Assert.Equal(2, vm.AktuelleSeite);
+        Assert.Equal([1, 2], vm.Auswahl());
+
+        // Closing with unsaved changes asks first and keeps the window.
+        vm.Dok!.MarkiereGeaendert();
+        fenster.Close();
+        await Umgebung.Warten(() => vm.Frage is not null);
+        Assert.True(fenster.IsVisible);
+        vm.Frage!.Antworten[1].Befehl.Execute(null);
+        await Umgebung.Warten(() => !fenster.IsVisible);
+        vm.Dispose();
+    }
+}
