@@ -67,16 +67,6 @@ public class AppTest
     }
 
     [AvaloniaFact]
-    public async Task Abgelegte_Dateien_kommen_an_die_Stelle_der_Miniatur()
-    {
-        using var u = new Umgebung();
-        await u.Oeffnen(Abc);
-        await u.Vm.DateienOeffnenAsync([u.Datei("x.pdf", Kern.Probe.Pdf("X")), u.Datei("y.png", Png())], zuletzt: false, bei: 1);
-        Assert.Equal(["A", "X", "", "B", "C"], u.Texte());
-        Assert.Equal(1, u.Vm.AktuelleSeite);
-    }
-
-    [AvaloniaFact]
     public async Task Seiten_waehlen_mit_Ctrl_und_Umschalt()
     {
         using var u = new Umgebung();
@@ -143,16 +133,6 @@ public class AppTest
         await u.Tun(u.Vm.SeitenLoeschen);
         Assert.Equal(["A", "C"], u.Texte());
         Assert.True(u.Vm.HinweisWarnung);
-    }
-
-    [AvaloniaFact]
-    public async Task Miniaturen_ziehen_ordnet_die_Seiten_neu()
-    {
-        using var u = new Umgebung();
-        await u.Oeffnen(Abc);
-        await u.Vm.VerschiebenAsync([0], 3);
-        Assert.Equal(["B", "C", "A"], u.Texte());
-        Assert.Equal(2, u.Vm.AktuelleSeite);
     }
 
     [AvaloniaFact]

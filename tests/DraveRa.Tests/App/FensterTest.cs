@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using DraveRa.App;
 using DraveRa.App.Ansichten;
 using DraveRa.App.Modelle;
@@ -35,6 +36,28 @@ public class FensterTest
         fenster.MouseUp(mitte, MouseButton.Left, RawInputModifiers.Control);
         Assert.Equal(2, vm.AktuelleSeite);
         Assert.Equal([1, 2], vm.Auswahl());
+
+        // A PDF dropped on the first thumbnail is inserted before it.
+        var datei = await fenster.StorageProvider.TryGetFileFromPathAsync(new Uri(u.Datei("x.pdf", Kern.Probe.Pdf("X"))));
+        var daten = new DataTransfer();
+        daten.Add(DataTransferItem.CreateFile(datei!));
+        var erste = miniaturen.ContainerFromIndex(0)!.TranslatePoint(new Point(20, 10), fenster)!.Value;
+        fenster.DragDrop(erste, RawDragEventType.DragEnter, daten, DragDropEffects.Copy);
+        fenster.DragDrop(erste, RawDragEventType.DragOver, daten, DragDropEffects.Copy);
+        fenster.DragDrop(erste, RawDragEventType.Drop, daten, DragDropEffects.Copy);
+        await Umgebung.Warten(() => vm.Seiten.Count == 4 && vm.Frei);
+        Assert.Equal(["X", "A", "B", "C"], Kern.Probe.Texte(vm.Dok!.Daten));
+
+        // Dragging the first thumbnail below the last moves that page to the end.
+        var von = miniaturen.ContainerFromIndex(0)!.TranslatePoint(new Point(60, 60), fenster)!.Value;
+        var letzte = miniaturen.ContainerFromIndex(3)!;
+        var nach = letzte.TranslatePoint(new Point(60, letzte.Bounds.Height - 5), fenster)!.Value;
+        fenster.MouseDown(von, MouseButton.Left);
+        fenster.MouseMove(new Point(von.X, von.Y + 20));
+        fenster.MouseMove(nach);
+        fenster.MouseUp(nach, MouseButton.Left);
+        await Umgebung.Warten(() => vm.Frei && Kern.Probe.Texte(vm.Dok!.Daten)[0] == "A");
+        Assert.Equal(["A", "B", "C", "X"], Kern.Probe.Texte(vm.Dok!.Daten));
 
         // Closing with unsaved changes asks first and keeps the window.
         vm.Dok!.MarkiereGeaendert();
