@@ -1391,23 +1391,22 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
             teile.Add(daten);
         }
 
+        byte[] Zusammen() => teile.Count == 1 ? teile[0] : DraveRa.Kern.Seiten.Zusammenfuegen(teile);
+        if (!zuletzt)
+        {
+            var pos = bei ?? _dok!.Seitenzahl;
+            await Bearbeiten("Einfügen …", d => DraveRa.Kern.Seiten.Einfuegen(d, Zusammen(), pos),
+                $"{pfade.Count} Datei{(pfade.Count == 1 ? "" : "en")} eingefügt.", pos);
+            return;
+        }
         Beschaeftigt = true;
         BeschaeftigtText = "Öffnen …";
         try
         {
-            var pdf = teile.Count == 1 ? teile[0] : await Task.Run(() => DraveRa.Kern.Seiten.Zusammenfuegen(teile));
-            if (!zuletzt)
-            {
-                var pos = bei ?? _dok!.Seitenzahl;
-                Beschaeftigt = false;
-                await Bearbeiten("Einfügen …", d => DraveRa.Kern.Seiten.Einfuegen(d, pdf, pos),
-                    $"{pfade.Count} Datei{(pfade.Count == 1 ? "" : "en")} eingefügt.", pos);
-                return;
-            }
             // A single PDF keeps its name and stays unchanged; images and joined files are new.
             var neu = pfade.Count > 1 || IstBilddatei(pfade[0]);
             var name = Path.GetFileNameWithoutExtension(pfade[0]) + ".pdf";
-            var dok = await Task.Run(() => new Arbeitsdokument(pdf, name, Path.GetDirectoryName(Path.GetFullPath(pfade[0])), neu));
+            var dok = await Task.Run(() => new Arbeitsdokument(Zusammen(), name, Path.GetDirectoryName(Path.GetFullPath(pfade[0])), neu));
             // Only a single protected file keeps its password, so saving protects it again.
             if (pfade.Count == 1) dok.Passwort = passwort;
             DokumentSetzen(dok);
