@@ -113,9 +113,11 @@ public static class Seiten
     /// <summary>Alle Seiten der Dokumente hintereinander in einem PDF.</summary>
     public static byte[] Zusammenfuegen(IReadOnlyList<byte[]> pdfs)
     {
-        var quellen = pdfs.Select(p => PdfHilfe.Oeffnen(p, PdfDocumentOpenMode.Import)).ToList();
+        var quellen = new List<PdfDocument>();
         try
         {
+            // Opened one by one inside the try, so an unreadable file still closes the ones before it.
+            foreach (var p in pdfs) quellen.Add(PdfHilfe.Oeffnen(p, PdfDocumentOpenMode.Import));
             return Neu(quellen.Select(q => (q, (IReadOnlyList<int>)Enumerable.Range(0, q.PageCount).ToList())).ToList());
         }
         finally
@@ -130,11 +132,7 @@ public static class Seiten
         using var doc = new PdfDocument();
         foreach (var (quelle, seiten) in teile)
             foreach (var i in seiten)
-            {
-                if (i < 0 || i >= quelle.PageCount)
-                    throw new PdfFehler($"Seite {i + 1} gibt es nicht (das PDF hat {quelle.PageCount} Seiten).");
-                doc.AddPage(quelle.Pages[i]);
-            }
+                doc.AddPage(Zeichnen.Seite(quelle, i));
         return PdfHilfe.Speichern(doc);
     }
 }
