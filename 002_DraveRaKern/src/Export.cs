@@ -42,10 +42,10 @@ public static class Export
             var zeilen = seiten[s].Split('\n');
             for (var z = 0; z < zeilen.Length; z++)
             {
-                koerper.Append("<w:p>");
-                // The page break goes into the last paragraph of every page but the last.
+                koerper.Append("<w:p><w:r><w:t xml:space=\"preserve\">").Append(SecurityElement.Escape(zeilen[z])).Append("</w:t></w:r>");
+                // The page break ends the last paragraph of every page but the last.
                 if (z == zeilen.Length - 1 && s < seiten.Count - 1) koerper.Append("<w:r><w:br w:type=\"page\"/></w:r>");
-                koerper.Append("<w:r><w:t xml:space=\"preserve\">").Append(SecurityElement.Escape(zeilen[z])).Append("</w:t></w:r></w:p>");
+                koerper.Append("</w:p>");
             }
         }
 

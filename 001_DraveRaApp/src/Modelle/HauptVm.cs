@@ -1462,7 +1462,9 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
         FormularLaden(true);
         foreach (var n in new[] { nameof(Dok), nameof(HatDokument), nameof(OhneDokument), nameof(Titel), nameof(Dateiname),
             nameof(SeitenInfo), nameof(AktuelleSeite), nameof(Werkzeug), nameof(IstAuswahl), nameof(IstFormular),
-            nameof(WerkzeugTitel), nameof(WerkzeugHilfe), nameof(HatFormular), nameof(HatZuschnitt) })
+            nameof(IstText), nameof(IstNotiz), nameof(IstUnterschrift), nameof(IstLeuchtstift), nameof(IstUnterstreichen),
+            nameof(IstKasten), nameof(IstPfeil), nameof(IstSchwaerzen), nameof(IstMarkieren), nameof(IstStift),
+            nameof(WerkzeugTitel), nameof(WerkzeugHilfe), nameof(HatFormular), nameof(HatZuschnitt), nameof(AuswahlText) })
             Geaendert(n);
         WerkzeugeMelden();
         if (dok is null) { SeitenBild = null; Hinweis = ""; }
@@ -1638,7 +1640,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
         // The current page is clamped into the new page count.
         _aktuelleSeite = Math.Clamp(seite ?? _aktuelleSeite, 0, _dok.Seitenzahl - 1);
         foreach (var s in Seiten) s.Aktuell = s.Index == _aktuelleSeite;
-        foreach (var n in new[] { nameof(Titel), nameof(SeitenInfo), nameof(AktuelleSeite) })
+        foreach (var n in new[] { nameof(Titel), nameof(SeitenInfo), nameof(AktuelleSeite), nameof(AuswahlText) })
             Geaendert(n);
         SeiteNeuZeichnen();
         MiniaturenZeichnen();
@@ -2193,6 +2195,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
             Geaendert(nameof(SeitenInfo));
             SeiteNeuZeichnen();
             NotizenLaden();
+            AlleNeuPruefen();
             AktuelleSeiteGeaendert?.Invoke();
         }
     }

@@ -1,5 +1,6 @@
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.Filters;
 using SkiaSharp;
 
 namespace DraveRa.Kern.Bilder;
@@ -41,18 +42,26 @@ public static class Bildstrom
             return null;
 
         var filter = PdfHilfe.Aufloesen(bild.Elements["/Filter"]);
-        if (filter is PdfArray { Elements.Count: 1 } einer) filter = PdfHilfe.Aufloesen(einer.Elements[0]);
+        var kette = filter as PdfArray;
+        if (kette is { Elements.Count: > 0 }) filter = PdfHilfe.Aufloesen(kette.Elements[^1]);
         // No filter reads as "": the samples stand as they are.
         var art = filter is null ? "" : (filter as PdfName)?.Value;
-        var vorhersage = PdfHilfe.Zahl(PdfHilfe.Woerterbuch(bild.Elements["/DecodeParms"])?.Elements["/Predictor"], 1);
+        // With an array of filters, the last entry of /DecodeParms belongs to the last filter.
+        var parameter = PdfHilfe.Aufloesen(bild.Elements["/DecodeParms"]);
+        if (parameter is PdfArray { Elements.Count: > 0 } jeFilter) parameter = jeFilter.Elements[^1];
+        var vorhersage = PdfHilfe.Zahl(PdfHilfe.Woerterbuch(parameter)?.Elements["/Predictor"], 1);
         var ziel = new SKImageInfo(breite, hoehe, komponenten == 1 ? SKColorType.Gray8 : SKColorType.Rgba8888, SKAlphaType.Opaque);
         try
         {
+            // The filters before the last one of an array are undone here; the last one is read below.
+            var daten = bild.Stream.Value;
+            for (var i = 0; i < (kette?.Elements.Count ?? 0) - 1; i++)
+                daten = Filtering.Decode(daten, PdfHilfe.NameVon(kette!.Elements[i]) ?? "");
             switch (art)
             {
                 case "/DCTDecode":
                 {
-                    using var codec = SKCodec.Create(new MemoryStream(bild.Stream.Value));
+                    using var codec = SKCodec.Create(new MemoryStream(daten));
                     if (codec is null || codec.Info.Width != breite || codec.Info.Height != hoehe) return null;
                     var bmp = new SKBitmap(ziel);
                     if (codec.GetPixels(ziel, bmp.GetPixels()) is not (SKCodecResult.Success or SKCodecResult.IncompleteInput))
@@ -64,7 +73,7 @@ public static class Bildstrom
                 }
                 case "/FlateDecode" or "" when vorhersage <= 1:
                 {
-                    var roh = art == "" ? bild.Stream.Value : PdfHilfe.Entflate(bild.Stream.Value);
+                    var roh = art == "" ? daten : PdfHilfe.Entflate(daten);
                     if (roh.Length < (long)breite * hoehe * komponenten) return null;
                     var bmp = new SKBitmap(ziel);
                     var px = Pixel(bmp);
@@ -88,9 +97,9 @@ public static class Bildstrom
                     return null;
             }
         }
-        catch (InvalidDataException)
+        catch (Exception fehler) when (fehler is InvalidDataException or ArgumentException or NotImplementedException)
         {
-            // Damaged Flate data counts as unreadable.
+            // Damaged data and filters that PDFsharp cannot undo count as unreadable.
             return null;
         }
     }

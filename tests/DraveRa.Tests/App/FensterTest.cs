@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
+using Avalonia.VisualTree;
 using DraveRa.App;
 using DraveRa.App.Ansichten;
 using DraveRa.App.Modelle;
@@ -29,6 +30,7 @@ public class FensterTest
 
         fenster.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
         Assert.Equal(1, vm.AktuelleSeite);
+        Assert.True(fenster.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.SeiteZurueck).IsEffectivelyEnabled);
 
         var dritte = miniaturen.ContainerFromIndex(2)!;
         var mitte = dritte.TranslatePoint(new Point(dritte.Bounds.Width / 2, 40), fenster)!.Value;
@@ -47,6 +49,8 @@ public class FensterTest
         fenster.DragDrop(erste, RawDragEventType.Drop, daten, DragDropEffects.Copy);
         await Umgebung.Warten(() => vm.Seiten.Count == 4 && vm.Frei);
         Assert.Equal(["X", "A", "B", "C"], Kern.Probe.Texte(vm.Dok!.Daten));
+        // The insertion clears the selection, and its count goes from the header.
+        Assert.DoesNotContain(fenster.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "2 Seiten gewählt");
 
         // Dragging the first thumbnail below the last moves that page to the end.
         var von = miniaturen.ContainerFromIndex(0)!.TranslatePoint(new Point(60, 60), fenster)!.Value;

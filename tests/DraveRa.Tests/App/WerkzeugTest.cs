@@ -117,6 +117,13 @@ public class WerkzeugTest
         f.Vm.NotizenDerSeite[0].Loeschen.Execute(null);
         await f.Geaendert(1);
         Assert.Empty(f.Vm.NotizenDerSeite);
+
+        // Another PDF opens with the selection tool; the Notiz tool is no longer highlighted.
+        var offen = f.U.Oeffnen(Zwei);
+        await Umgebung.Warten(() => f.Vm.Frage is not null);
+        f.Vm.Frage!.Antworten[1].Befehl.Execute(null);
+        await offen;
+        Assert.DoesNotContain(f.F.GetVisualDescendants().OfType<Button>(), b => b.Content as string == "Notiz" && b.Classes.Contains("gewaehlt"));
     }
 
     [AvaloniaFact]

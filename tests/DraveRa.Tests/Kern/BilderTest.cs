@@ -2,6 +2,7 @@ using DraveRa.Kern;
 using DraveRa.Kern.Bilder;
 using DraveRa.Kern.Schwaerzen;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Filters;
 using PdfSharp.Pdf.IO;
 using SkiaSharp;
 
@@ -77,11 +78,20 @@ public class BilderTest
     {
         using var foto = Foto(2000, 1500);
         var pdf = Zeichnen.BildDateiSetzen(Probe.Pdf("A", "B"), 0, new Rechteck(50, 50, 500, 375), Png(foto));
+        // Page 2 gets the photo as a JPEG behind ASCII85: /Filter [/ASCII85Decode /DCTDecode].
+        pdf = Zeichnen.BildDateiSetzen(pdf, 1, new Rechteck(50, 50, 500, 375), SKImage.FromBitmap(foto).Encode(SKEncodedImageFormat.Jpeg, 95).ToArray());
+        using (var doc = PdfHilfe.Oeffnen(pdf))
+        {
+            var jpeg = PdfHilfe.Woerterbuch(PdfHilfe.Woerterbuch(PdfHilfe.Woerterbuch(doc.Pages[1].Elements["/Resources"])!.Elements["/XObject"])!.Elements.Values.Single())!;
+            jpeg.Stream.Value = Filtering.Encode(jpeg.Stream.Value, "/ASCII85Decode");
+            jpeg.Elements["/Filter"] = new PdfArray(doc, new PdfName("/ASCII85Decode"), new PdfName("/DCTDecode"));
+            pdf = PdfHilfe.Speichern(doc);
+        }
         var normal = Verkleinern.Ausfuehren(pdf, Stufe.Normal);
         var stark = Verkleinern.Ausfuehren(pdf, Stufe.Stark);
         Assert.True(normal.Nachher < pdf.Length, $"{normal.Nachher} < {pdf.Length}");
         Assert.True(stark.Nachher < normal.Nachher, $"{stark.Nachher} < {normal.Nachher}");
-        Assert.Equal(1, normal.Bilder);
+        Assert.Equal(2, normal.Bilder);
         Assert.Equal(2, Seiten.Anzahl(stark.Pdf));
     }
 

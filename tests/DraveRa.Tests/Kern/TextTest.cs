@@ -62,7 +62,8 @@ public class TextTest
 
         using var zip = new ZipArchive(new MemoryStream(Export.AlsWord(Zwei)));
         var xml = new StreamReader(zip.GetEntry("word/document.xml")!.Open()).ReadToEnd();
-        Assert.Contains(">Erste<", xml);
+        // The page break follows the first page's last line.
+        Assert.Contains(">Erste</w:t></w:r><w:r><w:br w:type=\"page\"/>", xml);
         Assert.Contains(">Zweite<", xml);
 
         var bild = Assert.Single(Export.AlsBilder(Zwei, [1]));
