@@ -43,6 +43,9 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
 
     private static readonly string[] WerkzeugNamen =
     {
+        nameof(IstAuswahl), nameof(IstText), nameof(IstNotiz), nameof(IstUnterschrift), nameof(IstLeuchtstift),
+        nameof(IstUnterstreichen), nameof(IstKasten), nameof(IstPfeil), nameof(IstSchwaerzen), nameof(IstFormular), nameof(IstMarkieren),
+        nameof(IstStift), nameof(WerkzeugHilfe), nameof(WerkzeugTitel),
         nameof(IstDurchstreichen), nameof(IstFreihand), nameof(IstForm), nameof(IstEllipse), nameof(IstLinie), nameof(IstBild),
         nameof(IstStempel), nameof(IstTextAendern), nameof(IstZuschneiden), nameof(IstFeld), nameof(IstClaude), nameof(IstLinienWerkzeug),
         nameof(TextAendernGesperrt), nameof(ClaudeGesperrt), nameof(ClaudeOffen), nameof(IstMarkierenGruppe), nameof(IstStiftFarbe),
@@ -65,8 +68,8 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
     public bool IstLinienWerkzeug => _werkzeug is Werkzeug.Unterstreichen or Werkzeug.Durchstreichen or Werkzeug.Freihand || IstForm;
 
     /// <summary>
-    /// Announces WerkzeugNamen. Together with the list in the Werkzeug setter, it must cover every
-    /// property derived from _werkzeug, or a new flag will not refresh.
+    /// Announces WerkzeugNamen. It must cover every property derived from _werkzeug, or a new flag
+    /// will not refresh.
     /// </summary>
     private void WerkzeugeMelden()
     {
@@ -1461,10 +1464,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
         // Silent, so a document whose form fields cannot be read opens without a warning.
         FormularLaden(true);
         foreach (var n in new[] { nameof(Dok), nameof(HatDokument), nameof(OhneDokument), nameof(Titel), nameof(Dateiname),
-            nameof(SeitenInfo), nameof(AktuelleSeite), nameof(Werkzeug), nameof(IstAuswahl), nameof(IstFormular),
-            nameof(IstText), nameof(IstNotiz), nameof(IstUnterschrift), nameof(IstLeuchtstift), nameof(IstUnterstreichen),
-            nameof(IstKasten), nameof(IstPfeil), nameof(IstSchwaerzen), nameof(IstMarkieren), nameof(IstStift),
-            nameof(WerkzeugTitel), nameof(WerkzeugHilfe), nameof(HatFormular), nameof(HatZuschnitt), nameof(AuswahlText) })
+            nameof(SeitenInfo), nameof(AktuelleSeite), nameof(Werkzeug), nameof(HatFormular), nameof(HatZuschnitt), nameof(AuswahlText) })
             Geaendert(n);
         WerkzeugeMelden();
         if (dok is null) { SeitenBild = null; Hinweis = ""; }
@@ -2212,10 +2212,6 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
             // Raised even when the tool does not change, because it comes before the early return.
             OffeneEingabe?.Invoke();
             if (!Setze(ref _werkzeug, value)) return;
-            foreach (var n in new[] { nameof(IstAuswahl), nameof(IstText), nameof(IstNotiz), nameof(IstUnterschrift), nameof(IstLeuchtstift),
-                nameof(IstUnterstreichen), nameof(IstKasten), nameof(IstPfeil), nameof(IstSchwaerzen), nameof(IstFormular), nameof(IstMarkieren),
-                nameof(IstStift), nameof(WerkzeugHilfe), nameof(WerkzeugTitel) })
-                Geaendert(n);
             WerkzeugeMelden();
             // Leaving the crop tool drops the crop frame.
             if (value != Werkzeug.Zuschneiden) Zuschnitt = null;
