@@ -260,9 +260,10 @@ public static class PdfHilfe
         if (!gekapselt)
             strome.Elements.Add(NeuerStrom(doc, Encoding.ASCII.GetBytes("q\n"), komprimieren: false).Reference);
 
-        // A single reference is kept as it is, so the existing stream object is reused and not
-        // duplicated. An array's entries are moved into the new array one by one.
-        if (bestand is PdfReference r)
+        // A single reference to a stream is kept as it is, so the existing stream object is reused
+        // and not duplicated. An array's entries, direct or behind a reference, are moved into the
+        // new array one by one.
+        if (bestand is PdfReference { Value: not PdfArray } r)
             strome.Elements.Add(r);
         else if (Aufloesen(bestand) is PdfArray al)
             foreach (var x in al.Elements) strome.Elements.Add(x);

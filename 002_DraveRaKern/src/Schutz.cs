@@ -41,6 +41,8 @@ public static class Schutz
             // encrypted even though BrauchtPasswort returns false for it.
             return doc.SecuritySettings.IsEncrypted;
         }
+        // A file that needs a password to open is encrypted as well.
+        catch (PdfReaderException e) when (IstPasswortFehler(e)) { return true; }
         catch { return false; }
     }
 

@@ -30,9 +30,9 @@ public static class Stempel
         // page order, not the given order.
         var gewaehlt = (seiten ?? Enumerable.Range(0, doc.PageCount)).Where(i => i >= 0 && i < doc.PageCount).OrderBy(i => i).ToList();
         if (gewaehlt.Count == 0) throw new PdfFehler("Es ist keine Seite gewählt.");
-        // For a subset, the total is the last number shown: three pages from start 5 are numbered
-        // 5 to 7, with total 7.
-        var gesamt = seiten == null ? doc.PageCount : gewaehlt.Count + start - 1;
+        // The total is the last number shown: three pages from start 5 are numbered 5 to 7, with
+        // total 7.
+        var gesamt = (seiten == null ? doc.PageCount : gewaehlt.Count) + start - 1;
         var f = farbe ?? Farbe.Schwarz;
         for (var n = 0; n < gewaehlt.Count; n++)
         {

@@ -229,18 +229,23 @@ public static class Textbearbeitung
 		{
 			// Page numbers outside the document are skipped without an error.
 			if (seite < 0 || seite >= seitenAnzahl) continue;
+			// With a replacement that holds the search text, a rewritten line would match again. It
+			// starts where the old one stood, so those places are passed over.
+			var fertig = new List<(double X, double Y)>();
+			bool Offen(Textzeile z) => z.Text.Contains(suchen, StringComparison.Ordinal)
+				&& !fertig.Any(f => Math.Abs(f.X - z.X) < 1 && Math.Abs(f.Y - z.Y) < 1);
 			// Nach jeder Änderung wird die Seite neu gelesen, höchstens 200 Mal je Seite.
 			for (int runde = 0; runde < 200; runde++)
 			{
-				var block = Bloecke(pdf, seite).FirstOrDefault(b => b.Zeilen.Any(z => z.Text.Contains(suchen, StringComparison.Ordinal)));
+				var block = Bloecke(pdf, seite).FirstOrDefault(b => b.Zeilen.Any(Offen));
 				if (block is null) break;
-				var zeile = block.Zeilen.First(z => z.Text.Contains(suchen, StringComparison.Ordinal));
+				var zeile = block.Zeilen.First(Offen);
 				int anzahl = CountOf(zeile.Text, suchen);
 				// Only the matching line is rewritten, not the whole block it was found in.
 				pdf = BlockErsetzen(pdf, seite, new Textblock(new[] { zeile }), zeile.Text.Replace(suchen, ersetzen, StringComparison.Ordinal));
 				gesamt += anzahl;
 				// Enthält der Ersatz den Suchtext selbst, würde er immer wieder gefunden.
-				if (ersetzen.Contains(suchen, StringComparison.Ordinal)) break;
+				if (ersetzen.Contains(suchen, StringComparison.Ordinal)) fertig.Add((zeile.X, zeile.Y));
 			}
 		}
 		return (pdf, gesamt);

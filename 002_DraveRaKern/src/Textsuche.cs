@@ -29,11 +29,14 @@ public static class Textsuche
 					char.ConvertFromUtf32(Math.Clamp(zeichen[i].Unicode, 1, 0x10FFFF)))) { sb.Append(c); herkunft.Add(i); }
 			}
 			string text = sb.ToString();
-			// Advancing by the search length means hits never overlap.
-			for (int p = 0; (p = text.IndexOf(suche, p, StringComparison.CurrentCultureIgnoreCase)) >= 0; p += suche.Length) {
+			// Advancing by the length of the match means hits never overlap. That length can differ
+			// from the search's: a soft hyphen or another ignorable character counts for nothing.
+			for (int p = 0, laenge; (p = text.IndexOf(suche, p, StringComparison.CurrentCultureIgnoreCase)) >= 0; p += Math.Max(laenge, 1)) {
+				System.Globalization.CultureInfo.CurrentCulture.CompareInfo.IsPrefix(text.AsSpan(p), suche,
+					System.Globalization.CompareOptions.IgnoreCase, out laenge);
 				Rechteck? akt = null;
 				double letzteMitte = double.NaN;
-				for (int k = p; k < p + suche.Length; k++) {
+				for (int k = p; k < p + laenge; k++) {
 					var z = zeichen[herkunft[k]];
 					// Generated glyphs, spaces and control codes add no area to a box.
 					if (z.Erzeugt || z.Unicode <= 32) continue;

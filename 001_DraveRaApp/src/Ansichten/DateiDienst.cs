@@ -192,11 +192,11 @@ public sealed class DateiDienst : IDateiDienst
     /// <summary>Öffnet den Dateimanager mit der Datei vorausgewählt.</summary>
     public void ImSystemZeigen(string pfad)
     {
-        // Every system other than Windows gets "open -R", which reveals the file in the macOS
-        // Finder.
+        // macOS gets "open -R", which reveals the file in the Finder. Other systems get
+        // "xdg-open" with the file's folder, since it cannot select a file.
         var psi = OperatingSystem.IsWindows()
             ? new ProcessStartInfo("explorer.exe") { UseShellExecute = false }
-            : new ProcessStartInfo("open") { UseShellExecute = false };
+            : new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open") { UseShellExecute = false };
         if (OperatingSystem.IsWindows())
         {
             // Each ArgumentList entry is passed as a separate argument, so spaces in the path need
@@ -204,11 +204,12 @@ public sealed class DateiDienst : IDateiDienst
             psi.ArgumentList.Add("/select,");
             psi.ArgumentList.Add(pfad);
         }
-        else
+        else if (OperatingSystem.IsMacOS())
         {
             psi.ArgumentList.Add("-R");
             psi.ArgumentList.Add(pfad);
         }
+        else psi.ArgumentList.Add(Path.GetDirectoryName(Path.GetFullPath(pfad))!);
         // The process is not awaited; Dispose only releases the handle. Start can return null,
         // hence the null check.
         Process.Start(psi)?.Dispose();

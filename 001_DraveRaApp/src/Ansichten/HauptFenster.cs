@@ -292,7 +292,8 @@ public partial class HauptFenster : Window
 
     private void ZiehenUeber(object? sender, DragEventArgs e)
     {
-        if (!HatDateien(e) || _vm is null)
+        // Refused while the model is busy, as in ZiehenBeginnt.
+        if (!HatDateien(e) || _vm is null || !_vm.Frei)
         {
             e.DragEffects = DragDropEffects.None;
             return;

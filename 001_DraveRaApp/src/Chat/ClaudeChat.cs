@@ -99,6 +99,12 @@ public sealed class ClaudeChat
                 Zuruecksetzen();
                 throw new ChatFehler("Keine Verbindung zum Server. Bist du online?", e);
             }
+            catch (OperationCanceledException)
+            {
+                // Stopped or timed out: the unanswered text must not go out again with the next one.
+                Zuruecksetzen();
+                throw;
+            }
 
             // Blocks are kept in the order they arrived. Every tool_use block must be answered by
             // a tool_result in the next user message.

@@ -249,7 +249,8 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
     private async Task ErsetzenAsync()
     {
         if (_ersetzenSuchen.Length == 0) { Warne("Gib ein, was ersetzt werden soll."); return; }
-        var n = 0;
+        // Stays -1 when the step did not run or failed; Bearbeiten has then said why.
+        var n = -1;
         // Copied before the await, so typing during the job does not change what gets replaced.
         var such = _ersetzenSuchen; var durch = _ersetzenDurch;
         var ok = await Bearbeiten("Ersetzen …", d =>
@@ -517,7 +518,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
         OffeneEingabe?.Invoke();
         // The tool runs on a pool thread against a snapshot, not against this object. Its changes
         // and undo requests are collected and applied here afterwards on the UI thread.
-        var stand = new HintergrundStand(_dok.Daten, _dok.Name);
+        var stand = new HintergrundStand(_dok.Daten, _dok.Name, _dok.KannZurueck);
         var r = await Task.Run(() => DraveRa.Kern.Chat.PdfWerkzeuge.Ausfuehren(name, eingabe, stand));
         // An undo request wins. The tool's result is still returned, but any new bytes it also
         // produced are dropped.
@@ -552,7 +553,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
     bool DraveRa.Kern.Chat.IArbeitsstand.Zurueck() { if (_dok is not { KannZurueck: true }) return false; Verlauf(true); return true; }
 
     /// <summary>Der Stand im Hintergrund: bleibt ein Thread ohne Oberfläche, zeigt «Neu» nur, was geändert war.</summary>
-    private sealed class HintergrundStand(byte[] pdf, string name) : DraveRa.Kern.Chat.IArbeitsstand
+    private sealed class HintergrundStand(byte[] pdf, string name, bool kannZurueck) : DraveRa.Kern.Chat.IArbeitsstand
     {
         public byte[] Pdf { get; private set; } = pdf;
         public string Dateiname => name;
@@ -563,7 +564,8 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
         /// Neu keeps only the last result.
         /// </summary>
         public void Aendern(string beschreibung, byte[] neu) { Neu = neu; Pdf = neu; }
-        public bool Zurueck() { Zurueckgenommen = true; return true; }
+        /// <summary>False when the document has nothing to undo.</summary>
+        public bool Zurueck() { Zurueckgenommen = kannZurueck; return kannZurueck; }
     }
 
     // ---- Die Brücke ----
@@ -1080,9 +1082,12 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
         if (_bKommentare) was |= DraveRa.Kern.Bereinigung.Kommentare;
         if (_bLesezeichen) was |= DraveRa.Kern.Bereinigung.Lesezeichen;
         if (was == 0) { Warne("Wähle aus, was weg soll."); return; }
-        var weg = new List<string>();
+        List<string>? weg = null;
         // When nothing was removed, the input is returned, so no undo step is made.
-        await Bearbeiten("Bereinigen …", d => { var (p, w) = Dokument.Bereinigen(d, was); weg = w; return w.Count == 0 ? d : p; });
+        var ok = await Bearbeiten("Bereinigen …", d => { var (p, w) = Dokument.Bereinigen(d, was); weg = w; return w.Count == 0 ? d : p; });
+        // Without a result, or with removals that did not land, Bearbeiten has said why, or
+        // another job runs.
+        if (weg is null || !ok && weg.Count > 0) return;
         MehrDialog = "";
         Melde(weg.Count == 0 ? "Es gab nichts zu entfernen. Das PDF ist schon sauber."
             : "Entfernt: " + string.Join(", ", weg) + ". Jetzt speichern.");
@@ -2538,8 +2543,9 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
     /// <summary>Escape und das Klicken daneben schliessen den offenen Dialog.</summary>
     public void DialogSchliessen()
     {
-        // Escape or a click beside a question runs the command of its first answer. So the first
-        // answer passed to FragenAsync is also the one taken in that case.
+        // Escape or a click beside a question runs the command of its first shown answer. FrageVm
+        // shows the answers in reverse, so that is the last answer passed to FragenAsync, the
+        // cancelling one.
         if (_frage is not null) { _frage.Antworten[0].Befehl.Execute(null); return; }
         // Closing the password prompt this way reports null, which PasswortFragenAsync treats as
         // cancelled.

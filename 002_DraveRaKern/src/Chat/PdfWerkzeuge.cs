@@ -379,7 +379,8 @@ public static class PdfWerkzeuge
                 double punkt = Math.Min(110, 1400 / Math.Max(b, h) * 72);
                 using var bitmap = doc.Rendern(seite, punkt, true);
                 using var bilf = SKImage.FromBitmap(bitmap);
-                var png = bilf.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+                using var daten = bilf.Encode(SKEncodedImageFormat.Png, 100);
+                var png = daten.ToArray();
                 return new WerkzeugErgebnis($"Seite {seite + 1}, {R(b)} × {R(h)} Punkte. Im Bild "
                     + $"entspricht 1 Pixel {R(72 / punkt)} Punkten.", png);
             }

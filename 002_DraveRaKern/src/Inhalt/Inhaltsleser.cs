@@ -39,7 +39,7 @@ public static class Inhaltsleser
                 operanden = new List<Wert>();
                 continue;
             }
-            operanden.Add((Wert)obj);
+            operanden.Add(obj as Wert ?? throw new FormatException("Unerwartetes Ende."));
         }
         return anweisungen;
     }

@@ -80,6 +80,7 @@ public class MehrTest
         u.Dateien.Ziele.Enqueue(ziel);
         u.Vm.Speichern.Execute(null);
         await Umgebung.Warten(() => File.Exists(ziel));
+        Assert.True(Schutz.IstVerschluesselt(File.ReadAllBytes(ziel)));
         using (var doc = PdfReader.Open(ziel, "abcd", PdfDocumentOpenMode.Import))
             Assert.False(doc.SecuritySettings.PermitPrint);
 
@@ -305,5 +306,10 @@ public class MehrTest
         var chatFehler = await Assert.ThrowsAsync<ChatFehler>(() => chat.Senden("Hallo",
             (_, _) => Task.FromResult(new WerkzeugErgebnis("")), _ => { }, CancellationToken.None));
         Assert.Equal("Diese Lizenz kennt der Server nicht. Prüf den Schlüssel unter Pro.", chatFehler.Message);
+
+        // A stopped request leaves no unanswered text to go out again with the next one.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => chat.Senden("Hallo",
+            (_, _) => Task.FromResult(new WerkzeugErgebnis("")), _ => { }, new CancellationToken(true)));
+        Assert.Empty((System.Collections.IList)typeof(ClaudeChat).GetField("_verlauf", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(chat)!);
     }
 }

@@ -122,5 +122,15 @@ public class BilderTest
         var text = Assert.Single(Probe.Texte(erg.Pdf));
         Assert.DoesNotContain("Geheim", text);
         Assert.Contains("und offen", text);
+
+        // A soft hyphen inside the word (code 1, read as U+00AD) does not cut the box short.
+        using var doc = PdfReader.Open(new MemoryStream(Probe.Pdf("Ge\u0001heim und offen")), PdfDocumentOpenMode.Modify);
+        var schriften = PdfHilfe.Woerterbuch(PdfHilfe.Woerterbuch(doc.Pages[0].Elements["/Resources"])!.Elements["/Font"])!;
+        var cmap = "/CIDInit /ProcSet findresource begin 12 dict begin begincmap 1 begincodespacerange <00> <FF> endcodespacerange "
+            + "1 beginbfrange <20> <7E> <0020> endbfrange 1 beginbfchar <01> <00AD> endbfchar endcmap end end";
+        foreach (var name in schriften.Elements.Keys)
+            PdfHilfe.Woerterbuch(schriften.Elements[name])!.Elements["/ToUnicode"] = PdfHilfe.NeuerStrom(doc, System.Text.Encoding.ASCII.GetBytes(cmap), false).Reference;
+        pdf = PdfHilfe.Speichern(doc);
+        Assert.Equal(Textsuche.Finden(pdf, "heim").Single().Feld.Rechts, Textsuche.Finden(pdf, "Geheim").Single().Feld.Rechts);
     }
 }

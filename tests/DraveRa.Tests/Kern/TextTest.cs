@@ -30,6 +30,16 @@ public class TextTest
             var rechts = Stempel.Beschriften(Zwei, null, Ort.UntenRechts, "Seite {n} von {gesamt}", schrift: schrift);
             Assert.Equal(595 - 28, Textsuche.Finden(rechts, "von 2").First().Feld.Rechts, 1.5);
         }
+        // Counting from 5, the total is the last number shown.
+        Assert.Contains("Seite 6 von 6", Probe.Texte(Stempel.Beschriften(Zwei, null, Ort.UntenMitte, "Seite {n} von {gesamt}", start: 5))[1]);
+
+        // A page whose contents are a reference to an array keeps its text.
+        using var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(Zwei), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        var inhalt = new PdfSharp.Pdf.PdfArray(doc, [.. PdfHilfe.Feld(doc.Pages[0].Elements["/Contents"])!.Elements]);
+        doc.Internals.AddObject(inhalt);
+        doc.Pages[0].Elements["/Contents"] = inhalt.Reference;
+        var beschriftet = Stempel.Beschriften(PdfHilfe.Speichern(doc), null, Ort.UntenMitte, "Seite {n}");
+        Assert.Contains("Erste", Probe.Texte(beschriftet)[0]);
     }
 
     [Fact]
@@ -53,6 +63,12 @@ public class TextTest
         var (gleich, keins) = Textbearbeitung.Ersetzen(pdf, "Mond", "Erde");
         Assert.Equal(0, keins);
         Assert.Equal(Probe.Texte(pdf), Probe.Texte(gleich));
+
+        // A replacement that holds the search text still reaches every line.
+        var zweiZeilen = Zeichnen.Text(pdf, 0, new Rechteck(72, 400, 400, 30), "Welt", 12, Farbe.Schwarz);
+        var (welten, beide) = Textbearbeitung.Ersetzen(zweiZeilen, "Welt", "Welten");
+        Assert.Equal(2, beide);
+        Assert.Equal(2, Textsuche.Finden(welten, "Welten").Count);
     }
 
     [Fact]
