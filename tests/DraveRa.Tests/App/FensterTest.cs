@@ -53,12 +53,13 @@ public class FensterTest
         Assert.DoesNotContain(fenster.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "2 Seiten gewählt");
 
         // While a job runs, dragging over the thumbnails sets no insertion mark.
-        typeof(HauptVm).GetProperty(nameof(HauptVm.Beschaeftigt))!.SetValue(vm, true);
+        var beschaeftigt = typeof(HauptVm).GetProperty(nameof(HauptVm.Beschaeftigt))!;
+        beschaeftigt.SetValue(vm, true);
         fenster.DragDrop(erste, RawDragEventType.DragEnter, daten, DragDropEffects.Copy);
         fenster.DragDrop(erste, RawDragEventType.DragOver, daten, DragDropEffects.Copy);
         Assert.DoesNotContain(vm.Seiten, s => s.Marke);
         fenster.DragDrop(erste, RawDragEventType.DragLeave, daten, DragDropEffects.Copy);
-        typeof(HauptVm).GetProperty(nameof(HauptVm.Beschaeftigt))!.SetValue(vm, false);
+        beschaeftigt.SetValue(vm, false);
 
         // Dragging the first thumbnail below the last moves that page to the end.
         var von = miniaturen.ContainerFromIndex(0)!.TranslatePoint(new Point(60, 60), fenster)!.Value;
