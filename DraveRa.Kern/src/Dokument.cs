@@ -22,7 +22,7 @@ public static class Dokument
         // nodes.
         var gesehen = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
         var oben = PdfHilfe.Woerterbuch(
-            PdfHilfe.Woerterbuch(((PdfDictionary)doc.Internals.Catalog).Elements["/Outlines"])?.Elements["/First"]);
+            PdfHilfe.Woerterbuch(doc.Internals.Catalog.Elements["/Outlines"])?.Elements["/First"]);
 
         void Einsammeln(PdfDictionary? knoten, int ebene)
         {
@@ -108,10 +108,10 @@ public static class Dokument
         using var doc = PdfHilfe.Oeffnen(pdf, PdfDocumentOpenMode.Import);
         if (seite < 0 || seite >= doc.PageCount) return Array.Empty<Verweis>();
         var seiten = SeitenIndex(doc);
-        var geratene = doc.Pages[seite];
-        var zeigen = Seitenlage.Von(geratene).NachNutzer.Umkehrung();
+        var blatt = doc.Pages[seite];
+        var zeigen = Seitenlage.Von(blatt).NachNutzer.Umkehrung();
         var aus = new List<Verweis>();
-        foreach (var e in Glieder(geratene.Elements["/Annots"]))
+        foreach (var e in Glieder(blatt.Elements["/Annots"]))
         {
             var annot = PdfHilfe.Woerterbuch(e);
             if (annot == null || PdfHilfe.NameVon(annot.Elements["/Subtype"]) != "/Link") continue;
@@ -144,16 +144,16 @@ public static class Dokument
         if (url != null && !Uri.TryCreate(url.Trim(), UriKind.Absolute, out _))
             throw new PdfFehler("Die Adresse ist nicht gültig (z. B. https://beispiel.ch).");
         using var doc = PdfHilfe.Oeffnen(pdf);
-        var abgebildet = Zeichnen.Seite(doc, seite);
-        // Das Feld kommt in Ansichtskoordinaten – in die der geratenen Seite wechseln.
-        var geratenesFeld = Seitenlage.Von(abgebildet).NachNutzer.Abbilden(feld);
+        var blatt = Zeichnen.Seite(doc, seite);
+        // Das Feld kommt in Ansichtskoordinaten – in die der Seite wechseln.
+        var nutzerFeld = Seitenlage.Von(blatt).NachNutzer.Abbilden(feld);
 
         var annot = new PdfDictionary(doc);
         annot.Elements["/Type"] = new PdfName("/Annot");
         annot.Elements["/Subtype"] = new PdfName("/Link");
         annot.Elements["/Rect"] = new PdfArray(doc,
-            new PdfReal(geratenesFeld.X), new PdfReal(geratenesFeld.Y),
-            new PdfReal(geratenesFeld.Rechts), new PdfReal(geratenesFeld.Unten));
+            new PdfReal(nutzerFeld.X), new PdfReal(nutzerFeld.Y),
+            new PdfReal(nutzerFeld.Rechts), new PdfReal(nutzerFeld.Unten));
         // A border width of 0 draws no frame around the link.
         annot.Elements["/Border"] = new PdfArray(doc, new PdfInteger(0), new PdfInteger(0), new PdfInteger(0));
         if (url != null)
@@ -166,10 +166,10 @@ public static class Dokument
         else
             annot.Elements["/Dest"] = new PdfArray(doc, doc.Pages[Math.Clamp(ziel!.Value, 0, doc.PageCount - 1)].Reference, new PdfName("/Fit"));
         doc.Internals.AddObject(annot);
-        if (PdfHilfe.Feld(abgebildet.Elements["/Annots"]) is { } feldAnnots)
+        if (PdfHilfe.Feld(blatt.Elements["/Annots"]) is { } feldAnnots)
             feldAnnots.Elements.Add(annot.Reference);
         else
-            abgebildet.Elements["/Annots"] = new PdfArray(doc, annot.Reference);
+            blatt.Elements["/Annots"] = new PdfArray(doc, annot.Reference);
         return PdfHilfe.Speichern(doc);
     }
 
@@ -184,7 +184,7 @@ public static class Dokument
         {
             // A missing key and an unparsable date both give null. DateTime.MinValue serves only
             // as the "no date" marker.
-            try { var d = ((PdfDictionary)i).Elements.ContainsKey(name) ? i.Elements.GetDateTime(name, DateTime.MinValue) : DateTime.MinValue; return d == DateTime.MinValue ? null : d; }
+            try { var d = i.Elements.ContainsKey(name) ? i.Elements.GetDateTime(name, DateTime.MinValue) : DateTime.MinValue; return d == DateTime.MinValue ? null : d; }
             catch { return null; }
         }
         return new Eigenschaften(i.Title ?? "", i.Author ?? "", i.Subject ?? "", i.Keywords ?? "",
@@ -209,7 +209,7 @@ public static class Dokument
     {
         using var doc = PdfHilfe.Oeffnen(pdf, PdfDocumentOpenMode.Import);
         var aus = new List<Anhang>();
-        var baum = NamenBaum(PdfHilfe.Woerterbuch(PdfHilfe.Woerterbuch(((PdfDictionary)doc.Internals.Catalog).Elements["/Names"])?.Elements["/EmbeddedFiles"]));
+        var baum = NamenBaum(PdfHilfe.Woerterbuch(PdfHilfe.Woerterbuch(doc.Internals.Catalog.Elements["/Names"])?.Elements["/EmbeddedFiles"]));
         foreach (var (schluessel, eintrag) in baum)
         {
             var datei = PdfHilfe.Woerterbuch(eintrag);

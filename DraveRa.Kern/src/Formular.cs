@@ -50,7 +50,7 @@ public static class Formular
                 continue;
 
             var lage = Seitenlage.Von(doc.Pages[seite]);
-            var fp = Rechteck_(widget!);
+            var fp = RechteckVon(widget!);
 
             // Antwortmöglichkeiten, in der Reihenfolge wie im Dokument.
             var optionen = art switch
@@ -298,7 +298,7 @@ public static class Formular
         return null;
     }
 
-    private static Rechteck Rechteck_(PdfDictionary w)
+    private static Rechteck RechteckVon(PdfDictionary w)
     {
         var a = PdfHilfe.Feld(w.Elements["/Rect"]);
         return a is { Elements.Count: 4 }
@@ -317,7 +317,7 @@ public static class Formular
         var m = new Dictionary<PdfDictionary, int>(ReferenceEqualityComparer.Instance);
         for (int i = 0; i < doc.PageCount; i++)
         {
-            var annots = PdfHilfe.Feld(((PdfDictionary)doc.Pages[i]).Elements["/Annots"]);
+            var annots = PdfHilfe.Feld(doc.Pages[i].Elements["/Annots"]);
             if (annots == null) continue;
             foreach (var el in annots.Elements)
             {
@@ -405,7 +405,7 @@ public static class Formular
                                         PdfDictionary feld, PdfDictionary w,
                                         string wert, int flags, PdfDictionary helv)
     {
-        var fp = Rechteck_(w);
+        var fp = RechteckVon(w);
         if (fp.Leer) return;
         var b = fp.Breite;
         var h = fp.Hoehe;
@@ -451,13 +451,13 @@ public static class Formular
                 var z = wert[i].ToString();
                 // Each character is centred in its box. For b = 110 and /MaxLen 11 a box is 10
                 // wide, so character i starts at i * 10 + (10 - width) / 2.
-                Zeile(z, ((double)i) * breiteKasten + (breiteKasten - Helvetica.Breite(z, groesse)) / 2, y);
+                Zeile(z, i * breiteKasten + (breiteKasten - Helvetica.Breite(z, groesse)) / 2, y);
             }
         }
         else if (mehrzeilig)
         {
             // Von oben nach unten; was unten nicht mehr ins Feld passt, entfällt.
-            var y = h - 2 - groesse * 0.718;
+            var y = h - 2 - groesse * Helvetica.Oberlaenge;
             foreach (var z in Helvetica.Umbrechen(wert, groesse, b - 4))
             {
                 // Lines are drawn until the baseline falls below -groesse. Lines that are only

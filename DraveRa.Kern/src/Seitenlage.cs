@@ -54,9 +54,9 @@ public sealed class Seitenlage
         var ausschnitt = medien;
         // A CropBox counts only where it overlaps the MediaBox; with no overlap the MediaBox is
         // used.
-        if (((PdfDictionary)seite).Elements.ContainsKey("/CropBox"))
+        if (seite.Elements.ContainsKey("/CropBox"))
         {
-            var cb = ((PdfDictionary)seite).Elements.GetRectangle("/CropBox");
+            var cb = seite.Elements.GetRectangle("/CropBox");
             var c = Rechteck.AusPunkten(cb.X1, cb.Y1, cb.X2, cb.Y2);
             var schnitt = medien.Schnitt(c);
             if (!schnitt.Leer) ausschnitt = schnitt;
@@ -64,7 +64,7 @@ public sealed class Seitenlage
         // If even that is empty, a fixed default page size keeps later arithmetic finite.
         if (ausschnitt.Leer) ausschnitt = new Rechteck(0, 0, 595.28, 841.89);
         // A missing /Rotate reads as 0.
-        return new Seitenlage(ausschnitt, ((PdfDictionary)seite).Elements.GetInteger("/Rotate"));
+        return new Seitenlage(ausschnitt, seite.Elements.GetInteger("/Rotate"));
     }
 
     /// <summary>Ein Ansichtsrechteck in den Nutzerraum.</summary>

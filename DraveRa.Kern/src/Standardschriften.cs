@@ -8,11 +8,11 @@ public static class Standardschriften
 {
     /// <summary>Oberkante des Großbuchstabens als Anteil der Schriftgröße, über der Grundlinie</summary>
     public static double Oberlaenge(Standardschrift s) =>
-        s >= Standardschrift.Courier ? 0.629 : s >= Standardschrift.Times ? 0.683 : 0.718;
+        s >= Standardschrift.Courier ? 0.629 : s >= Standardschrift.Times ? 0.683 : Helvetica.Oberlaenge;
 
     /// <summary>Wie tief die Unterlänge reicht, als Anteil der Schriftgröße unter der Grundlinie</summary>
     public static double Unterlaenge(Standardschrift s) =>
-        s >= Standardschrift.Courier ? -0.157 : s >= Standardschrift.Times ? -0.217 : -0.207;
+        s >= Standardschrift.Courier ? -0.157 : s >= Standardschrift.Times ? -0.217 : Helvetica.Unterlaenge;
 
     /// <summary>Breite eines Zeichens in Tausendstel der Schriftgröße</summary>
     public static int Breite(Standardschrift s, byte code)

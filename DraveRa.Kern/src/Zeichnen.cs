@@ -36,7 +36,7 @@ public static class Zeichnen
         // Line pitch is 1.25 × size, so 15 pt at 12 pt. TextHoehe uses the same pitch.
         double schritt = groesse * 1.25;
         // Erste Grundlinie: Versalhoehe der Helvetica (0,718) unter der Oberkante, dazu etwas Luft.
-        double yVorher = feld.Y + groesse * 0.718, y = yVorher + (groesse * 0.1);
+        double yVorher = feld.Y + groesse * Helvetica.Oberlaenge, y = yVorher + (groesse * 0.1);
         foreach (var zeile in Helvetica.Umbrechen(text, groesse, feld.Breite > 4 ? feld.Breite : 0))
         {
             // Empty lines emit nothing but still take up their line height.
@@ -77,8 +77,8 @@ public static class Zeichnen
             {
                 // A nearly flat drag draws at the pointer's end Y; a taller one draws on
                 // raum.Unten.
-                double yenk = raum.Hoehe < 3 ? bis.Y : raum.Unten;
-                io.Append($"{farbe.Strich} {PdfZahl.T(strich * 0.75)} w 1 J {PdfZahl.T(raum.X)} {PdfZahl.T(yenk)} m {PdfZahl.T(raum.Rechts)} {PdfZahl.T(yenk)} l S\n");
+                double y = raum.Hoehe < 3 ? bis.Y : raum.Unten;
+                io.Append($"{farbe.Strich} {PdfZahl.T(strich * 0.75)} w 1 J {PdfZahl.T(raum.X)} {PdfZahl.T(y)} m {PdfZahl.T(raum.Rechts)} {PdfZahl.T(y)} l S\n");
                 break;
             }
             case Stift.Durchstreichen:

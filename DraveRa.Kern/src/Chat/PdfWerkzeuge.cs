@@ -378,8 +378,8 @@ public static class PdfWerkzeuge
                 // the model can map pixels back to points.
                 double punkt = Math.Min(110, 1400 / Math.Max(b, h) * 72);
                 using var bitmap = doc.Rendern(seite, punkt, true);
-                using var bilf = SKImage.FromBitmap(bitmap);
-                using var daten = bilf.Encode(SKEncodedImageFormat.Png, 100);
+                using var bild = SKImage.FromBitmap(bitmap);
+                using var daten = bild.Encode(SKEncodedImageFormat.Png, 100);
                 var png = daten.ToArray();
                 return new WerkzeugErgebnis($"Seite {seite + 1}, {R(b)} × {R(h)} Punkte. Im Bild "
                     + $"entspricht 1 Pixel {R(72 / punkt)} Punkten.", png);

@@ -443,7 +443,7 @@ internal sealed class Seitenschwaerzer
                 ? Rechteck.AusPunkten(PdfHilfe.Zahl(bb.Elements[0]), PdfHilfe.Zahl(bb.Elements[1]), PdfHilfe.Zahl(bb.Elements[2]), PdfHilfe.Zahl(bb.Elements[3]))
                 : new Rechteck(-1e6, -1e6, 2e6, 2e6);
             var m = PdfHilfe.Feld(xo.Elements["/Matrix"]);
-            var form = m?.Elements is { Count: 6 } me
+            var form = m?.Elements is { Count: 6 }
                 ? new Matrix(PdfHilfe.Zahl(m.Elements[0]), PdfHilfe.Zahl(m.Elements[1]), PdfHilfe.Zahl(m.Elements[2]),
                              PdfHilfe.Zahl(m.Elements[3]), PdfHilfe.Zahl(m.Elements[4]), PdfHilfe.Zahl(m.Elements[5]))
                 : Matrix.Eins;
