@@ -12,7 +12,7 @@ namespace DraveRa.App.Ansichten;
 /// <summary>Implementiert <see cref="IDateiDienst"/> mit den Dialogen des Betriebssystems.</summary>
 public sealed class DateiDienst : IDateiDienst
 {
-    private readonly Window _f;
+    private readonly Window _fenster;
 
     /// <summary>Das PDF-Dateityp-Muster des Betriebssystem-Dialogs.</summary>
     private static readonly FilePickerFileType Pdf = new("PDF")
@@ -41,12 +41,12 @@ public sealed class DateiDienst : IDateiDienst
     /// <summary>Das Fenster, an das die Dialoge gebunden werden.</summary>
     public DateiDienst(Window fenster)
     {
-        _f = fenster;
+        _fenster = fenster;
     }
 
     public async Task<IReadOnlyList<string>> PdfsWaehlenAsync(string titel, bool mehrere)
     {
-        var sp = _f.StorageProvider;
+        var sp = _fenster.StorageProvider;
         var op = new FilePickerOpenOptions { Title = titel, AllowMultiple = mehrere, FileTypeFilter = [Pdf] };
         var ausgewaehlt = await sp.OpenFilePickerAsync(op);
         // Items without a local path, such as files from a cloud provider, are dropped, so the
@@ -60,7 +60,7 @@ public sealed class DateiDienst : IDateiDienst
 
     public async Task<string?> BildWaehlenAsync()
     {
-        var sp = _f.StorageProvider;
+        var sp = _fenster.StorageProvider;
         var op = new FilePickerOpenOptions
         {
             Title = "Bild der Unterschrift wählen",
@@ -88,18 +88,18 @@ public sealed class DateiDienst : IDateiDienst
         // location.
         if (ordner is not null && Directory.Exists(ordner))
         {
-            optionen.SuggestedStartLocation = await _f.StorageProvider.TryGetFolderFromPathAsync(ordner);
+            optionen.SuggestedStartLocation = await _fenster.StorageProvider.TryGetFolderFromPathAsync(ordner);
         }
 
         // Null on cancel; the overwrite prompt has already been answered by the user at this
         // point.
-        var ziel = await _f.StorageProvider.SaveFilePickerAsync(optionen);
+        var ziel = await _fenster.StorageProvider.SaveFilePickerAsync(optionen);
         return ziel?.TryGetLocalPath();
     }
 
     public async Task<string?> OrdnerWaehlenAsync(string titel)
     {
-        var sp = _f.StorageProvider;
+        var sp = _fenster.StorageProvider;
         var op = new FolderPickerOpenOptions { Title = titel, AllowMultiple = false };
         var ausgewaehlt = await sp.OpenFolderPickerAsync(op);
         return ausgewaehlt.Count > 0 ? ausgewaehlt[0].TryGetLocalPath() : null;
@@ -107,7 +107,7 @@ public sealed class DateiDienst : IDateiDienst
 
     public async Task<IReadOnlyList<string>> BilderWaehlenAsync(string titel, bool mehrere)
     {
-        var sp = _f.StorageProvider;
+        var sp = _fenster.StorageProvider;
         var op = new FilePickerOpenOptions { Title = titel, AllowMultiple = mehrere, FileTypeFilter = [Bilder] };
         var ausgewaehlt = await sp.OpenFilePickerAsync(op);
         return ausgewaehlt.Select(x => x.TryGetLocalPath()).Where(p => p is not null).Select(p => p!).ToList();
@@ -115,7 +115,7 @@ public sealed class DateiDienst : IDateiDienst
 
     public async Task<string?> DateiWaehlenAsync(string titel)
     {
-        var sp = _f.StorageProvider;
+        var sp = _fenster.StorageProvider;
         var op = new FilePickerOpenOptions { Title = titel, AllowMultiple = false };
         var ausgewaehlt = await sp.OpenFilePickerAsync(op);
         return ausgewaehlt.Count > 0 ? ausgewaehlt[0].TryGetLocalPath() : null;
@@ -161,10 +161,10 @@ public sealed class DateiDienst : IDateiDienst
 
         if (ordner is not null && Directory.Exists(ordner))
         {
-            optionen.SuggestedStartLocation = await _f.StorageProvider.TryGetFolderFromPathAsync(ordner);
+            optionen.SuggestedStartLocation = await _fenster.StorageProvider.TryGetFolderFromPathAsync(ordner);
         }
 
-        var ziel = await _f.StorageProvider.SaveFilePickerAsync(optionen);
+        var ziel = await _fenster.StorageProvider.SaveFilePickerAsync(optionen);
         return ziel?.TryGetLocalPath();
     }
 
@@ -177,13 +177,13 @@ public sealed class DateiDienst : IDateiDienst
         }
         // Fire and forget: the task is discarded, so a failed launch is not reported to the
         // caller.
-        _ = _f.Launcher.LaunchUriAsync(uri);
+        _ = _fenster.Launcher.LaunchUriAsync(uri);
     }
 
     public async Task KopierenAsync(string text)
     {
         // Without a clipboard the text is silently not copied.
-        if (_f.Clipboard is { } zwischenablage)
+        if (_fenster.Clipboard is { } zwischenablage)
         {
             await zwischenablage.SetTextAsync(text);
         }

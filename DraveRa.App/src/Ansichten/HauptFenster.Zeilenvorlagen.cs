@@ -11,16 +11,16 @@ namespace DraveRa.App.Ansichten;
 public partial class HauptFenster : Window
 {
     /// <summary>Die Vorlagen der Listen im Fenster, aus den Bauteilen unten.</summary>
-    public static readonly IDataTemplate ChatVorlage = new FuncDataTemplate<object>((_, _) => (Control)ZeilenVorlagen.Build_12(null!));
-    public static readonly ITemplate<Panel?> KnopfReihe = new FuncTemplate<Panel?>(() => (Panel)ZeilenVorlagen.Build_13(null!));
-    public static readonly IDataTemplate AntwortVorlage = new FuncDataTemplate<object>((_, _) => (Control)ZeilenVorlagen.Build_14(null!));
-    public static readonly IDataTemplate LesezeichenVorlage = new FuncDataTemplate<object>((_, _) => (Control)ZeilenVorlagen.Build_15(null!));
+    public static readonly IDataTemplate ChatVorlage = new FuncDataTemplate<object>((_, _) => ZeilenVorlagen.ChatNachricht());
+    public static readonly ITemplate<Panel?> KnopfReihe = new FuncTemplate<Panel?>(() => ZeilenVorlagen.Knopfreihe());
+    public static readonly IDataTemplate AntwortVorlage = new FuncDataTemplate<object>((_, _) => ZeilenVorlagen.Aktionsknopf());
+    public static readonly IDataTemplate LesezeichenVorlage = new FuncDataTemplate<object>((_, _) => ZeilenVorlagen.Listenzeile());
     public static readonly IDataTemplate FeldVorlage = new FuncDataTemplate<object>((_, _) => BaueFeldVorlage());
 
     private static class ZeilenVorlagen
     {
         /// <summary>Vorlage fuer eine Chat-Nachricht (Nutzer, Assistent oder Hinweis).</summary>
-        public static object Build_12(IServiceProvider dienste)
+        public static Control ChatNachricht()
         {
             // The three children share one cell of this Panel and overlap. Only the IstNutzer,
             // IstAssistent and IstHinweis bindings decide which one shows, so if more than one
@@ -77,7 +77,7 @@ public partial class HauptFenster : Window
         }
 
         /// <summary>Waagrechtes Items-Panel fuer Knopfreihen.</summary>
-        public static object Build_13(IServiceProvider dienste)
+        public static Panel Knopfreihe()
         {
             var stapel = new StackPanel();
             // Template priority lets a local value set on the panel still override orientation and
@@ -88,7 +88,7 @@ public partial class HauptFenster : Window
         }
 
         /// <summary>Vorlage fuer einen Aktionsknopf.</summary>
-        public static object Build_14(IServiceProvider dienste)
+        public static Control Aktionsknopf()
         {
             var knopf = new Button();
             knopf.Bind(ContentControl.ContentProperty, new Binding("Text"));
@@ -98,7 +98,7 @@ public partial class HauptFenster : Window
         }
 
         /// <summary>Vorlage fuer eine bearbeitbare Listenzeile.</summary>
-        public static object Build_15(IServiceProvider dienste)
+        public static Control Listenzeile()
         {
             var zeile = new DockPanel();
             zeile.Bind(Layoutable.MarginProperty, new Binding("Einzug"));

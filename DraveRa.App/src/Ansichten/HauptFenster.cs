@@ -395,12 +395,12 @@ public partial class HauptFenster : Window
         _ziehStart = e.GetPosition(Miniaturen);
         _zieht = false;
 
-        var mitz = e.KeyModifiers.HasFlag(Befehlstaste);
+        var mitBefehl = e.KeyModifiers.HasFlag(Befehlstaste);
         var mitUmschalt = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         // Klick auf eine bereits gewählte Seite: die Auswahl bleibt für das
         // Ziehen stehen, bis die Maus losgelassen wird.
-        if (mitz || mitUmschalt || !_vm.Seiten[index].Gewaehlt)
-            _vm.SeiteAnklicken(index, mitz, mitUmschalt);
+        if (mitBefehl || mitUmschalt || !_vm.Seiten[index].Gewaehlt)
+            _vm.SeiteAnklicken(index, mitBefehl, mitUmschalt);
         else
             _vm.AktuelleSeite = index;
         // Capture keeps move and release events coming when the pointer leaves a thumbnail or the

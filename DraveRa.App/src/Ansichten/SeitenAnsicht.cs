@@ -309,15 +309,15 @@ public sealed class SeitenAnsicht : Canvas
     /// Die Fläche, auf der die Seite samt allem Darüberliegenden gezeichnet wird.
     private sealed class Flaeche : Control
     {
-        private readonly SeitenAnsicht _a;
+        private readonly SeitenAnsicht _ansicht;
         public Flaeche(SeitenAnsicht a)
         {
-            _a = a;
+            _ansicht = a;
             // The page bitmap is scaled to the zoom, so high-quality interpolation keeps text in
             // it readable.
             RenderOptions.SetBitmapInterpolationMode(this, BitmapInterpolationMode.HighQuality);
         }
-        public override void Render(DrawingContext ctx) => _a.Zeichne(ctx, Bounds);
+        public override void Render(DrawingContext ctx) => _ansicht.Zeichne(ctx, Bounds);
     }
 
     // eine Kern-Farbe als Pinsel
@@ -480,8 +480,8 @@ public sealed class SeitenAnsicht : Canvas
                 {
                     // The press point decides which bar goes. When bars overlap there,
                     // LastOrDefault removes the last one in the list.
-                    var lw = _vm.Balken.LastOrDefault(x => x.Seite == seite && x.Stelle.Enthaelt(a.X, a.Y));
-                    if (lw != null) _vm.BalkenEntfernen(lw);
+                    var balken = _vm.Balken.LastOrDefault(x => x.Seite == seite && x.Stelle.Enthaelt(a.X, a.Y));
+                    if (balken != null) _vm.BalkenEntfernen(balken);
                 }
                 else _vm.BalkenHinzufuegen(seite, Rechteck.AusPunkten(a.X, a.Y, b.X, b.Y));
                 break;

@@ -113,10 +113,10 @@ public sealed class ClaudeChat
 
             foreach (var stueck in nachricht.Content)
             {
-                if (stueck.TryPickText(out var text2))
+                if (stueck.TryPickText(out var textBlock))
                 {
-                    assistent.Add(new TextBlockParam { Text = text2.Text });
-                    antwort.Add(text2.Text);
+                    assistent.Add(new TextBlockParam { Text = textBlock.Text });
+                    antwort.Add(textBlock.Text);
                 }
                 else if (stueck.TryPickThinking(out var nachdenken))
                 {

@@ -530,7 +530,7 @@ public sealed partial class HauptVm : Beobachtbar, DraveRa.Kern.Chat.IArbeitssta
             // Without one, the current page stays.
             NachAenderung(eingabe.ValueKind == System.Text.Json.JsonValueKind.Object
                     && eingabe.TryGetProperty("seite", out var s) && s.ValueKind == System.Text.Json.JsonValueKind.Number
-                ? s.GetInt32() - 1 : (int?)null);
+                ? s.GetInt32() - 1 : null);
             Melde("Claude: " + r.Text);
         }
         return r;
