@@ -31,9 +31,9 @@ public static class Textsuche
 			string text = sb.ToString();
 			// Advancing by the length of the match means hits never overlap. That length can differ
 			// from the search's: a soft hyphen or another ignorable character counts for nothing.
-			for (int p = 0, laenge; (p = text.IndexOf(suche, p, StringComparison.CurrentCultureIgnoreCase)) >= 0; p += Math.Max(laenge, 1)) {
-				System.Globalization.CultureInfo.CurrentCulture.CompareInfo.IsPrefix(text.AsSpan(p), suche,
-					System.Globalization.CompareOptions.IgnoreCase, out laenge);
+			var vergleich = System.Globalization.CultureInfo.CurrentCulture.CompareInfo;
+			for (int von = 0, p, laenge; (p = vergleich.IndexOf(text.AsSpan(von), suche, System.Globalization.CompareOptions.IgnoreCase, out laenge)) >= 0; von = p + Math.Max(laenge, 1)) {
+				p += von;
 				Rechteck? akt = null;
 				double letzteMitte = double.NaN;
 				for (int k = p; k < p + laenge; k++) {
